@@ -25,6 +25,67 @@ public partial class CBOpenedFilesSnapshotImpl : CBOpenedFilesSnapshot, IDisposa
 
     // Flag: Has Dispose already been called?
     protected bool mDisposed = false;
+    protected uint mHandleCount;
+    protected uint mOpenCount;
+
+    internal CBOpenedFilesSnapshotImpl(SafeFileHandle Snapshot)
+    {
+        mSnapshot = Snapshot;
+    }
+
+    /// <summary>
+    /// Fetches the next entry into the name buffers; when the native call asks for larger
+    /// buffers, they are replaced by ones of the sizes it gives and the call is made again.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    public override unsafe bool GetNextOpenedFile()
+    {
+        uint fileNameLength, processNameLength, processId, handleCount, openCount;
+        int handleClosed;
+        while (true)
+        {
+            fileNameLength = mFileNameLength;
+            processNameLength = mProcessNameLength;
+            int retVal = Module1.CbFsGetNextOpenedFile(mSnapshot.DangerousGetHandle().ToPointer(), mFileNameBuf, &fileNameLength,
+                mProcNameBuf, &processNameLength, &processId, &handleCount, &openCount, &handleClosed);
+            uint errCode = Module1.id();
+            if (retVal != 0)
+                break;
+            if (errCode == 18) // ERROR_NO_MORE_FILES
+                return false;
+            if (errCode != 122) // ERROR_INSUFFICIENT_BUFFER
+                throw new ECBFSConnectError(errCode);
+
+            FreeBuffers();
+            mFileNameLength = fileNameLength;
+            mProcessNameLength = processNameLength;
+            mFileNameBuf = Module1.@new(mFileNameLength);
+            mProcNameBuf = Module1.@new(mProcessNameLength);
+        }
+        mFileName = new string((char*)mFileNameBuf, 0, (int)fileNameLength / 2);
+        mProcessName = new string((char*)mProcNameBuf, 0, (int)processNameLength / 2);
+        mProcessId = processId;
+        mHandleCount = handleCount;
+        mOpenCount = openCount;
+        mHandleClosed = handleClosed != 0;
+        return true;
+    }
+
+    public override uint HandleCount
+    {
+        get
+        {
+            return mHandleCount;
+        }
+    }
+
+    public override uint OpenCount
+    {
+        get
+        {
+            return mOpenCount;
+        }
+    }
 
     /// <summary>
     /// The mDisposed flag makes this safe to call more than once: the handle close and the buffer

@@ -67,3 +67,26 @@ internal unsafe delegate void CBNotifyStorageDestroyedFuncADSwitchDelegate(void*
 internal unsafe delegate UInt32 CBOpenFileFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, UInt32 OpenCount, char* FileName, UInt32 FileNameLength, UInt32 DesiredAccess, UInt32 FileAttributes, UInt32 ShareAccess, UInt32 CreateDisposition, UInt32 OriginalDesiredAccess);
 internal unsafe delegate UInt32 CBOpenVolumeFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_CCB* Ccb, UInt32 OpenCount, UInt32 DesiredAccess, UInt32 ShareAccess);
 internal unsafe delegate UInt32 CBQueryQuotasControlInformationFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_CCB* Ccb, _LARGE_INTEGER* DefaultQuotaThreshold, _LARGE_INTEGER* DefaultQuotaLimit, UInt32* FileSystemControlFlags);
+internal unsafe delegate UInt32 CBQueryQuotasFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_CCB* Ccb, void* SID, UInt32 SIDLength, UInt32* QuotaFound, _LARGE_INTEGER* QuotaUsed, _LARGE_INTEGER* QuotaThreshold, _LARGE_INTEGER* QuotaLimit, void* SIDOut, UInt32 SIDOutLength);
+internal unsafe delegate UInt32 CBReadFileFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, _LARGE_INTEGER* Position, void* Buffer, UInt32 BytesToRead, UInt32* BytesRead);
+/// <summary>
+/// ReplaceIfExists is a 32-bit integer, so nonzero means true.
+/// </summary>
+internal unsafe delegate UInt32 CBRenameOrMoveFileFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, char* NewFileName, UInt32 NewFileNameLength, Int32 ReplaceIfExists);
+internal unsafe delegate UInt32 CBSetAllocationSizeFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, _LARGE_INTEGER* AllocationSize);
+internal unsafe delegate UInt32 CBSetEndOfFileFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, _LARGE_INTEGER* EndOfFile);
+/// <summary>
+/// The times are FILETIME values, where 0 means the time is not changed.
+/// </summary>
+internal unsafe delegate UInt32 CBSetFileAttributesFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, _LARGE_INTEGER* CreationTime, _LARGE_INTEGER* LastAccessTime, _LARGE_INTEGER* LastWriteTime, _LARGE_INTEGER* ChangeTime, UInt32 FileAttributes);
+internal unsafe delegate UInt32 CBSetFileSecurityFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, UInt32 SecurityInformation, void* SecurityDescriptor, UInt32 Length);
+internal unsafe delegate UInt32 CBSetQuotasFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_CCB* Ccb, void* SID, UInt32 SIDLength, _LARGE_INTEGER* QuotaThreshold, _LARGE_INTEGER* QuotaLimit);
+internal unsafe delegate UInt32 CBSetQuotasControlInformationFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_CCB* Ccb, _LARGE_INTEGER* DefaultQuotaThreshold, _LARGE_INTEGER* DefaultQuotaLimit, UInt32 FileSystemControlFlags);
+internal unsafe delegate UInt32 CBSetReparsePointFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, void* Buffer, UInt32 BufferLength);
+internal unsafe delegate UInt32 CBSetValidDataLengthFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, _LARGE_INTEGER* ValidDataLength);
+internal unsafe delegate UInt32 CBSetVolumeLabelFuncADSwitchDelegate(void* CbFsInstance, char* VolumeLabel, UInt32 LabelLength);
+internal unsafe delegate UInt32 CBUnlockFileFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, _LARGE_INTEGER* ByteOffset, _LARGE_INTEGER* Length, UInt32 Key);
+internal unsafe delegate UInt32 CBUnmountFuncADSwitchDelegate(void* CbFsInstance);
+internal unsafe delegate void CBWorkerThreadCreationFuncADSwitchDelegate(void* CbFsInstance);
+internal unsafe delegate void CBWorkerThreadTerminationFuncADSwitchDelegate(void* CbFsInstance);
+internal unsafe delegate UInt32 CBWriteFileFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, _LARGE_INTEGER* Position, void* Buffer, UInt32 BytesToWrite, UInt32* BytesWritten);

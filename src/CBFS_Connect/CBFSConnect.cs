@@ -841,7 +841,8 @@ namespace CBFS_Connect
 
         /// <summary>
         /// Returns null when there is no CCB, except when the native code reports 5023, which is
-        /// thrown instead. The first int of the CCB is what identifies the handle info.
+        /// thrown instead. The CCB's first field, a pointer-sized GCHandle, identifies the handle
+        /// info.
         /// </summary>
         public unsafe CBHandleInfo GetHandleInfo()
         {
@@ -849,7 +850,7 @@ namespace CBFS_Connect
 
             if (ccb != null)
             {
-                return CBHandleInfoImpl.FromPointer(*(int*)ccb);
+                return CBHandleInfoImpl.FromPointer(*(void**)ccb);
             }
             else
                 if (Module1.id() == 5023)

@@ -25,6 +25,12 @@ namespace CBFS_Connect
 		public ECBFSConnectError(string Message) : base(1359, Message)
 		{
 		}
+		/// <summary>
+		/// The message is the one GetMessageFromErrorCode gives for the code.
+		/// </summary>
+		public ECBFSConnectError(uint ErrorCode) : this(GetMessageFromErrorCode(ErrorCode), ErrorCode)
+		{
+		}
 		#endregion
 
 		/// <summary>
