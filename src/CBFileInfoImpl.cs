@@ -25,6 +25,17 @@ internal class CBFileInfoImpl : CBFileInfo, System.IDisposable
     LinkedList<CBHandleInfoImpl> mCcbContextList;
 
     /// <summary>
+    /// Made on the first open of a file, and kept in its FCB until its last handle is closed.
+    /// </summary>
+    public unsafe CBFileInfoImpl(CBFSConnect Volume, CBFSCONNECT_FCB* Fcb, string FileName)
+    {
+        mVolume = Volume;
+        mFcb = Fcb;
+        mFileName = FileName;
+        mCcbContextList = new LinkedList<CBHandleInfoImpl>();
+    }
+
+    /// <summary>
     /// A method named like the base class, not a constructor; it only empties the handle list.
     /// </summary>
     void CBFileInfo()

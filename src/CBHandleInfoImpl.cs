@@ -24,6 +24,21 @@ class CBHandleInfoImpl : CBHandleInfo, System.IDisposable
     /// </summary>
     LinkedListNode<CBHandleInfoImpl> mCcbContext;
 
+    /// <summary>
+    /// Made for each open of a file or of the volume, with a fresh enumeration state and the node
+    /// that links it into its file's list of handles.
+    /// </summary>
+    public unsafe CBHandleInfoImpl(CBFSCONNECT_CCB* Ccb, uint DesiredAccess, uint ShareMode, uint CreateDisposition, uint OriginalDesiredAccess)
+    {
+        mCcb = Ccb;
+        mDesiredAccess = DesiredAccess;
+        mShareMode = ShareMode;
+        mCreateDisposition = CreateDisposition;
+        mOriginalDesiredAccess = OriginalDesiredAccess;
+        mEnumInfo = new CbFsEnumerationInfo();
+        mCcbContext = new LinkedListNode<CBHandleInfoImpl>(this);
+    }
+
     void ResetContext()
     {
         mEnumInfo = null;

@@ -32,6 +32,13 @@ static class Behind
         return cbfs;
     }
 
+    public static CBFSConnect Mounted(out NativeStorage Native, Action<CBFSConnect> Setup = null)
+    {
+        CBFSConnect cbfs = Storage(out Native, Setup);
+        cbfs.MountMedia(0);
+        return cbfs;
+    }
+
     public static int Code(Action Call)
     {
         return Assert.Throws<ECBFSConnectError>(Call).ErrorCode;

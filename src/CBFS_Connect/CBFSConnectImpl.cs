@@ -135,5 +135,379 @@ namespace CBFS_Connect
 
             return new CBOpenedFilesSnapshotImpl(new SafeFileHandle(new IntPtr(snapshot), true));
         }
+
+        /// <summary>
+        /// Mounts the media: one proxy per native callback, kept alive in mADSwitchDelegates, goes
+        /// to the native registration with mCbFsUserContext and every setting the properties
+        /// stored. Timeout is the time the driver waits for a callback, in milliseconds.
+        /// </summary>
+        public unsafe void MountMedia(int Timeout)
+        {
+            CheckActive();
+
+            mADSwitchDelegates.Clear();
+            CBFSCONNECT_CALLBACKS callbacks = new CBFSCONNECT_CALLBACKS();
+            callbacks.Mount = Proxy(new CBMountFuncADSwitchDelegate(MountProxy));
+            callbacks.Unmount = Proxy(new CBUnmountFuncADSwitchDelegate(UnmountProxy));
+            callbacks.GetVolumeSize = Proxy(new CBGetVolumeSizeFuncADSwitchDelegate(GetVolumeSizeProxy));
+            callbacks.GetVolumeLabel = Proxy(new CBGetVolumeLabelFuncADSwitchDelegate(GetVolumeLabelProxy));
+            callbacks.SetVolumeLabel = Proxy(new CBSetVolumeLabelFuncADSwitchDelegate(SetVolumeLabelProxy));
+            callbacks.GetVolumeId = Proxy(new CBGetVolumeIdFuncADSwitchDelegate(GetVolumeIdProxy));
+            callbacks.CreateFile = Proxy(new CBCreateFileFuncADSwitchDelegate(CreateFileProxy));
+            callbacks.OpenFile = Proxy(new CBOpenFileFuncADSwitchDelegate(OpenFileProxy));
+            callbacks.CleanupFile = Proxy(new CBCleanupFileFuncADSwitchDelegate(CleanupFileProxy));
+            callbacks.CloseFile = Proxy(new CBCloseFileFuncADSwitchDelegate(CloseFileProxy));
+            callbacks.OpenVolume = Proxy(new CBOpenVolumeFuncADSwitchDelegate(OpenVolumeProxy));
+            callbacks.CleanupVolume = Proxy(new CBCleanupVolumeFuncADSwitchDelegate(CleanupVolumeProxy));
+            callbacks.CloseVolume = Proxy(new CBCloseVolumeFuncADSwitchDelegate(CloseVolumeProxy));
+            callbacks.NotifyStorageDestroyed = Proxy(new CBNotifyStorageDestroyedFuncADSwitchDelegate(NotifyStorageDestroyedProxy));
+            callbacks.WorkerThreadCreation = Proxy(new CBWorkerThreadCreationFuncADSwitchDelegate(WorkerThreadCreationProxy));
+            callbacks.WorkerThreadTermination = Proxy(new CBWorkerThreadTerminationFuncADSwitchDelegate(WorkerThreadTerminationProxy));
+
+            CBFSCONNECT_MOUNT_PARAMS mountParams = new CBFSCONNECT_MOUNT_PARAMS();
+            mountParams.SectorSize = mSectorSize;
+            mountParams.ClusterSize = ClusterSize;
+            mountParams.MaxFileNameLength = mMaxFileNameLength;
+            mountParams.MaxFilePathLength = mMaxFilePathLength;
+            mountParams.MinWorkerThreadCount = mMinWorkerThreadCount;
+            mountParams.MaxWorkerThreadCount = mMaxWorkerThreadCount;
+            // 0 is no file cache, 1 second-level and 2 user, as FileCacheEnabled applies them live.
+            mountParams.FileCacheType = !mFileCacheEnabled ? 0u : (mFileCacheType == CBFileCacheType.fctUser ? 2u : 1u);
+            mountParams.FileCacheSize = mFileCacheSize;
+            mountParams.MetaDataCacheEnabled = mMetaDataCacheEnabled ? 1 : 0;
+            mountParams.MetaDataCacheSize = mMetaDataCacheSize;
+            mountParams.NonexistentFilesCacheEnabled = mNonexistentFilesCacheEnabled ? 1 : 0;
+            mountParams.NonexistentFilesCacheSize = mNonexistentFilesCacheSize;
+            mountParams.MaxReadBlockSize = mMaxReadBlockSize;
+            mountParams.MaxWriteBlockSize = mMaxWriteBlockSize;
+            mountParams.MaxFileSize = mMaxFileSize;
+            mountParams.ProcessRestrictions = mProcessRestrictions ? 1 : 0;
+            mountParams.HandleUSNJournalPolicy = mHandleUSNJournalPolicy;
+            mountParams.CallAllOpenCloseCallbacks = mCallAllOpenCloseCallbacks ? 1 : 0;
+            mountParams.ShortFileNameSupport = mShortFileNameSupport ? 1 : 0;
+            mountParams.UseFileCreationFlags = mUseFileCreationFlags ? 1 : 0;
+            mountParams.AllowParallelProcessing = mAllowParallelProcessing ? 1 : 0;
+            mountParams.CaseSensitiveFileNames = mCaseSensitiveFileNames ? 1 : 0;
+            mountParams.ChangeTimeAttributeSupported = mChangeTimeAttributeSupported ? 1 : 0;
+            mountParams.LastAccessTimeAttributeSupported = mLastAccessTimeAttributeSupported ? 1 : 0;
+            mountParams.AllowAccessToOtherCBFSDisks = mAllowAccessToOtherCBFSDisks ? 1 : 0;
+            mountParams.AllowReadBeyondEof = mAllowReadBeyondEof ? 1 : 0;
+            mountParams.CallSetEndOfFileOnWrite = mCallSetEndOfFileOnWrite ? 1 : 0;
+            mountParams.CorrectAllocationSize = mCorrectAllocationSize ? 1 : 0;
+            mountParams.HandleAllFsctls = mHandleAllFsctls ? 1 : 0;
+            mountParams.FastRenameMove = mFastRenameMove ? 1 : 0;
+            mountParams.UseProtectiveFSFilter = mUseProtectiveFSFilter ? 1 : 0;
+            mountParams.SkipFsFiltersOverVolume = mSkipFsFiltersOverVolume ? 1 : 0;
+
+            IntPtr fileSystemNamePtr = Marshal.StringToHGlobalUni(mFileSystemName);
+            mountParams.FileSystemName = (char*)fileSystemNamePtr.ToPointer();
+            int retVal = Module1.CbFsRegisterCallbacks(mStorageID, &callbacks, &mountParams, mCbFsUserContext, (UInt32)Timeout);
+            UInt32 errCode = Module1.id();
+            Marshal.FreeHGlobal(fileSystemNamePtr);
+
+            if (0 == retVal)
+                throw new ECBFSConnectError(errCode);
+        }
+
+        unsafe void* Proxy(Delegate Value)
+        {
+            mADSwitchDelegates.Add(Value);
+            return Marshal.GetFunctionPointerForDelegate(Value).ToPointer();
+        }
+
+        static unsafe CBFSConnect FromInstance(void* CbFsInstance)
+        {
+            return (CBFSConnect)GCHandle.FromIntPtr(new IntPtr(CbFsInstance)).Target;
+        }
+
+        /// <summary>
+        /// Runs a proxy's body for the component behind CbFsInstance. The result for the native
+        /// library is 0, the ErrorCode of an ECBFSConnectError the handler threw, or
+        /// ERROR_INTERNAL_ERROR (1359) for any other exception.
+        /// </summary>
+        static unsafe UInt32 Call(void* CbFsInstance, Action<CBFSConnect> Body)
+        {
+            try
+            {
+                Body(FromInstance(CbFsInstance));
+                return 0;
+            }
+            catch (ECBFSConnectError e)
+            {
+                return (UInt32)e.ErrorCode;
+            }
+            catch (Exception)
+            {
+                return 1359;
+            }
+        }
+
+        /// <summary>
+        /// The CBFileInfo kept in the FCB; the first open of a file makes it and keeps it there.
+        /// </summary>
+        unsafe CBFileInfoImpl FileInfoOf(CBFSCONNECT_FCB* Fcb, string FileName)
+        {
+            if (null == Fcb)
+                return null;
+            if (null != Fcb->Context)
+                return CBFileInfoImpl.FromPointer(Fcb->Context);
+            CBFileInfoImpl fileInfo = new CBFileInfoImpl(this, Fcb, FileName);
+            Fcb->Context = CBFileInfoImpl.AllocPointer(fileInfo);
+            return fileInfo;
+        }
+
+        static unsafe CBHandleInfoImpl HandleInfoOf(CBFSCONNECT_CCB* Ccb)
+        {
+            return (null == Ccb || null == Ccb->Context) ? null : CBHandleInfoImpl.FromPointer(Ccb->Context);
+        }
+
+        /// <summary>
+        /// Makes the handle info of a new open, keeps it in the CCB and adds it to the file's
+        /// handles; a handler that refuses the open undoes it all.
+        /// </summary>
+        static unsafe UInt32 OpenHandle(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, char* FileName,
+            UInt32 FileNameLength, UInt32 DesiredAccess, UInt32 FileAttributes, UInt32 ShareAccess, UInt32 CreateDisposition,
+            UInt32 OriginalDesiredAccess, bool Create)
+        {
+            CBFSConnect cbfs = FromInstance(CbFsInstance);
+            string fileName = new string(FileName, 0, (int)FileNameLength);
+            CBFileInfoImpl fileInfo = cbfs.FileInfoOf(Fcb, fileName);
+            CBHandleInfoImpl handleInfo = new CBHandleInfoImpl(Ccb, DesiredAccess, ShareAccess, CreateDisposition, OriginalDesiredAccess);
+            Ccb->Context = CBHandleInfoImpl.AllocPointer(handleInfo);
+            fileInfo.AddHandleRef(ref handleInfo);
+            fileInfo.IncrementRef();
+
+            UInt32 result = Call(CbFsInstance, c =>
+            {
+                if (Create && null != c.mOnCreateFile)
+                    c.mOnCreateFile(c, fileInfo, handleInfo, fileName, DesiredAccess, FileAttributes, ShareAccess);
+                else if (!Create && null != c.mOnOpenFile)
+                    c.mOnOpenFile(c, fileInfo, handleInfo, fileName, DesiredAccess, FileAttributes, ShareAccess);
+            });
+            if (0 != result)
+                ReleaseHandle(fileInfo, Fcb, Ccb);
+            return result;
+        }
+
+        /// <summary>
+        /// Frees a handle's info and, with the file's last handle, the file's info.
+        /// </summary>
+        static unsafe void ReleaseHandle(CBFileInfoImpl FileInfo, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb)
+        {
+            CBHandleInfoImpl handleInfo = HandleInfoOf(Ccb);
+            CBHandleInfoImpl.FreePointer(Ccb->Context);
+            Ccb->Context = null;
+            FileInfo.RemoveHandleRef(ref handleInfo);
+            handleInfo.Dispose();
+            FileInfo.DecrementRef();
+            if (0 == FileInfo.RefCnt)
+            {
+                CBFileInfoImpl.FreePointer(Fcb->Context);
+                Fcb->Context = null;
+                FileInfo.Dispose();
+            }
+        }
+
+        static unsafe UInt32 MountProxy(CBFSCONNECT_VCB* Vcb, void* CbFsInstance)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                c.VCB = new IntPtr(Vcb);
+                if (null != c.mOnMount)
+                    c.mOnMount(c);
+            });
+        }
+
+        static unsafe UInt32 UnmountProxy(void* CbFsInstance)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnUnmount)
+                    c.mOnUnmount(c);
+            });
+        }
+
+        static unsafe UInt32 GetVolumeSizeProxy(void* CbFsInstance, _LARGE_INTEGER* TotalAllocationUnits, _LARGE_INTEGER* AvailableAllocationUnits)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                Int64 total = 0, available = 0;
+                if (null != c.mOnGetVolumeSize)
+                    c.mOnGetVolumeSize(c, ref total, ref available);
+                TotalAllocationUnits->QuadPart = total;
+                AvailableAllocationUnits->QuadPart = available;
+            });
+        }
+
+        /// <summary>
+        /// LabelLength holds the buffer's size in characters on entry; a longer label is cut.
+        /// </summary>
+        static unsafe void GetVolumeLabelProxy(void* CbFsInstance, char* VolumeLabel, UInt16* LabelLength)
+        {
+            Call(CbFsInstance, c =>
+            {
+                string label = String.Empty;
+                if (null != c.mOnGetVolumeLabel)
+                    c.mOnGetVolumeLabel(c, ref label);
+                *LabelLength = (UInt16)CopyName(label, VolumeLabel, *LabelLength);
+            });
+        }
+
+        /// <summary>
+        /// Copies as much of Value as fits Capacity characters, and returns the count copied.
+        /// </summary>
+        static unsafe int CopyName(string Value, char* Buffer, int Capacity)
+        {
+            int length = Math.Min(null == Value ? 0 : Value.Length, Capacity);
+            for (int i = 0; i < length; i++)
+                Buffer[i] = Value[i];
+            return length;
+        }
+
+        static unsafe UInt32 SetVolumeLabelProxy(void* CbFsInstance, char* VolumeLabel, UInt32 LabelLength)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnSetVolumeLabel)
+                    c.mOnSetVolumeLabel(c, new string(VolumeLabel, 0, (int)LabelLength));
+            });
+        }
+
+        static unsafe void GetVolumeIdProxy(void* CbFsInstance, UInt32* VolumeID)
+        {
+            Call(CbFsInstance, c =>
+            {
+                UInt32 volumeId = 0;
+                if (null != c.mOnGetVolumeId)
+                    c.mOnGetVolumeId(c, ref volumeId);
+                *VolumeID = volumeId;
+            });
+        }
+
+        static unsafe UInt32 CreateFileProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, char* FileName,
+            UInt32 FileNameLength, UInt32 DesiredAccess, UInt32 FileAttributes, UInt32 ShareAccess)
+        {
+            return OpenHandle(CbFsInstance, Fcb, Ccb, FileName, FileNameLength, DesiredAccess, FileAttributes, ShareAccess, 0, DesiredAccess, true);
+        }
+
+        static unsafe UInt32 OpenFileProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, UInt32 OpenCount,
+            char* FileName, UInt32 FileNameLength, UInt32 DesiredAccess, UInt32 FileAttributes, UInt32 ShareAccess,
+            UInt32 CreateDisposition, UInt32 OriginalDesiredAccess)
+        {
+            return OpenHandle(CbFsInstance, Fcb, Ccb, FileName, FileNameLength, DesiredAccess, FileAttributes, ShareAccess,
+                CreateDisposition, OriginalDesiredAccess, false);
+        }
+
+        static unsafe void CleanupFileProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, UInt32 CleanupCount)
+        {
+            Call(CbFsInstance, c =>
+            {
+                CBHandleInfoImpl handleInfo = HandleInfoOf(Ccb);
+                handleInfo.OnCleanupCallbackCalled = true;
+                if (null != c.mOnCleanupFile)
+                    c.mOnCleanupFile(c, c.FileInfoOf(Fcb, null), handleInfo);
+            });
+        }
+
+        /// <summary>
+        /// Ends the handle's enumerations in progress, raises OnCloseFile and, with the DeleteFile
+        /// flag, OnDeleteFile; the handle's info is freed whatever a handler throws.
+        /// </summary>
+        static unsafe void CloseFileProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, UInt32 OpenCount, Int32 DeleteFile)
+        {
+            Call(CbFsInstance, c =>
+            {
+                CBFileInfoImpl fileInfo = c.FileInfoOf(Fcb, null);
+                CBHandleInfoImpl handleInfo = HandleInfoOf(Ccb);
+                try
+                {
+                    CbFsEnumerationInfo enumInfo = handleInfo.EnumCtx;
+                    if (enumInfo.DirectoryEnumerationInProgress)
+                    {
+                        enumInfo.DirectoryEnumerationInProgress = false;
+                        if (null != c.mOnCloseDirectoryEnumeration)
+                            c.mOnCloseDirectoryEnumeration(c, fileInfo, enumInfo.DirectoryEnumerationContext);
+                    }
+                    if (enumInfo.StreamEnumerationInProgress)
+                    {
+                        enumInfo.StreamEnumerationInProgress = false;
+                        if (null != c.mOnCloseNamedStreamsEnumeration)
+                            c.mOnCloseNamedStreamsEnumeration(c, fileInfo, enumInfo.NamedStreamsEnumerationContext);
+                    }
+                    if (null != c.mOnCloseFile)
+                        c.mOnCloseFile(c, fileInfo, handleInfo);
+                    handleInfo.OnCloseCallbackCalled = true;
+                    if (0 != DeleteFile)
+                    {
+                        fileInfo.DeleteFile = true;
+                        if (null != c.mOnDeleteFile)
+                            c.mOnDeleteFile(c, fileInfo);
+                    }
+                }
+                finally
+                {
+                    ReleaseHandle(fileInfo, Fcb, Ccb);
+                }
+            });
+        }
+
+        /// <summary>
+        /// A volume handle carries a handle info, without a file, for the quota enumeration.
+        /// </summary>
+        static unsafe UInt32 OpenVolumeProxy(void* CbFsInstance, CBFSCONNECT_CCB* Ccb, UInt32 OpenCount, UInt32 DesiredAccess, UInt32 ShareAccess)
+        {
+            Ccb->Context = CBHandleInfoImpl.AllocPointer(new CBHandleInfoImpl(Ccb, DesiredAccess, ShareAccess, 0, DesiredAccess));
+            return 0;
+        }
+
+        static unsafe void CleanupVolumeProxy(void* CbFsInstance, CBFSCONNECT_CCB* Ccb, UInt32 CleanupCount)
+        {
+            HandleInfoOf(Ccb).OnCleanupCallbackCalled = true;
+        }
+
+        static unsafe void CloseVolumeProxy(void* CbFsInstance, CBFSCONNECT_CCB* Ccb, UInt32 OpenCount)
+        {
+            CBHandleInfoImpl handleInfo = HandleInfoOf(Ccb);
+            Call(CbFsInstance, c =>
+            {
+                CbFsEnumerationInfo enumInfo = handleInfo.EnumCtx;
+                if (enumInfo.DiskQuotasEnumerationInProgress)
+                {
+                    enumInfo.DiskQuotasEnumerationInProgress = false;
+                    if (null != c.mOnCloseQuotas)
+                        c.mOnCloseQuotas(c, enumInfo.DiskQuotasEnumerationContext);
+                }
+            });
+            CBHandleInfoImpl.FreePointer(Ccb->Context);
+            Ccb->Context = null;
+            handleInfo.Dispose();
+        }
+
+        static unsafe void NotifyStorageDestroyedProxy(void* CbFsInstance)
+        {
+            Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnStorageDestroyed)
+                    c.mOnStorageDestroyed(c);
+            });
+        }
+
+        static unsafe void WorkerThreadCreationProxy(void* CbFsInstance)
+        {
+            Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnWorkerThreadCreation)
+                    c.mOnWorkerThreadCreation(c);
+            });
+        }
+
+        static unsafe void WorkerThreadTerminationProxy(void* CbFsInstance)
+        {
+            Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnWorkerThreadTermination)
+                    c.mOnWorkerThreadTermination(c);
+            });
+        }
     }
 }
