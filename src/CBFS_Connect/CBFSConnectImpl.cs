@@ -163,6 +163,11 @@ namespace CBFS_Connect
             callbacks.NotifyStorageDestroyed = Proxy(new CBNotifyStorageDestroyedFuncADSwitchDelegate(NotifyStorageDestroyedProxy));
             callbacks.WorkerThreadCreation = Proxy(new CBWorkerThreadCreationFuncADSwitchDelegate(WorkerThreadCreationProxy));
             callbacks.WorkerThreadTermination = Proxy(new CBWorkerThreadTerminationFuncADSwitchDelegate(WorkerThreadTerminationProxy));
+            callbacks.GetFileAttributes = Proxy(new CBGetFileAttributesFuncADSwitchDelegate(GetFileAttributesProxy));
+            callbacks.ReadFile = Proxy(new CBReadFileFuncADSwitchDelegate(ReadFileProxy));
+            callbacks.WriteFile = Proxy(new CBWriteFileFuncADSwitchDelegate(WriteFileProxy));
+            callbacks.EnumerateDirectory = Proxy(new CBEnumerateDirectoryFuncADSwitchDelegate(EnumerateDirectoryProxy));
+            callbacks.Flush = Proxy(new CBFlushFuncADSwitchDelegate(FlushProxy));
 
             CBFSCONNECT_MOUNT_PARAMS mountParams = new CBFSCONNECT_MOUNT_PARAMS();
             mountParams.SectorSize = mSectorSize;
@@ -507,6 +512,178 @@ namespace CBFS_Connect
             {
                 if (null != c.mOnWorkerThreadTermination)
                     c.mOnWorkerThreadTermination(c);
+            });
+        }
+
+        /// <summary>
+        /// A time as FILETIME, where GlobalObjects.NullDateTime, a time not set, is 0.
+        /// </summary>
+        static Int64 ToFileTime(DateTime Value)
+        {
+            return Value == GlobalObjects.NullDateTime ? 0 : Value.ToFileTimeUtc();
+        }
+
+        static unsafe void SetAttributes(_CBFSCONNECT_FILE_ATTRIBUTES* Attributes, DateTime CreationTime, DateTime LastAccessTime,
+            DateTime LastWriteTime, DateTime ChangeTime, Int64 EndOfFile, Int64 AllocationSize, Int64 FileId, UInt32 FileAttributes,
+            UInt32 ReparseTag)
+        {
+            Attributes->CreationTime = ToFileTime(CreationTime);
+            Attributes->LastAccessTime = ToFileTime(LastAccessTime);
+            Attributes->LastWriteTime = ToFileTime(LastWriteTime);
+            Attributes->ChangeTime = ToFileTime(ChangeTime);
+            Attributes->EndOfFile = EndOfFile;
+            Attributes->AllocationSize = AllocationSize;
+            Attributes->FileId = FileId;
+            Attributes->FileAttributes = FileAttributes;
+            Attributes->ReparseTag = ReparseTag;
+        }
+
+        /// <summary>
+        /// The short and real name lengths hold their buffers' sizes in characters on entry.
+        /// </summary>
+        static unsafe UInt32 GetFileAttributesProxy(void* CbFsInstance, char* FileName, UInt32 FileNameLength,
+            _CBFSCONNECT_FILE_ATTRIBUTES* FileAttributes, char* ShortFileName, UInt16* ShortFileNameLength, char* RealFileName,
+            UInt16* RealFileNameLength)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                DateTime creationTime = GlobalObjects.NullDateTime, lastAccessTime = GlobalObjects.NullDateTime;
+                DateTime lastWriteTime = GlobalObjects.NullDateTime, changeTime = GlobalObjects.NullDateTime;
+                Int64 endOfFile = 0, allocationSize = 0, fileId = 0;
+                UInt32 attributes = 0, reparseTag = 0;
+                string shortName = String.Empty, realName = String.Empty;
+                if (null != c.mOnGetFileInfo)
+                    c.mOnGetFileInfo(c, new string(FileName, 0, (int)FileNameLength), ref creationTime, ref lastAccessTime,
+                        ref lastWriteTime, ref changeTime, ref endOfFile, ref allocationSize, ref fileId, ref attributes,
+                        ref reparseTag, ref shortName, ref realName);
+                SetAttributes(FileAttributes, creationTime, lastAccessTime, lastWriteTime, changeTime, endOfFile, allocationSize,
+                    fileId, attributes, reparseTag);
+                if (null != ShortFileName)
+                    *ShortFileNameLength = (UInt16)CopyName(shortName, ShortFileName, *ShortFileNameLength);
+                if (null != RealFileName)
+                    *RealFileNameLength = (UInt16)CopyName(realName, RealFileName, *RealFileNameLength);
+            });
+        }
+
+        /// <summary>
+        /// OnReadFileNative gets the driver's buffer when assigned; otherwise OnReadFile fills a
+        /// byte[] that is copied to it.
+        /// </summary>
+        static unsafe UInt32 ReadFileProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, _LARGE_INTEGER* Position, void* Buffer,
+            UInt32 BytesToRead, UInt32* BytesRead)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                UInt32 bytesRead = 0;
+                if (null != c.mOnReadFileNative)
+                    c.mOnReadFileNative(c, c.FileInfoOf(Fcb, null), Position->QuadPart, new IntPtr(Buffer), BytesToRead, ref bytesRead);
+                else if (null != c.mOnReadFile)
+                {
+                    byte[] buffer = new byte[BytesToRead];
+                    c.mOnReadFile(c, c.FileInfoOf(Fcb, null), Position->QuadPart, buffer, ref bytesRead);
+                    Marshal.Copy(buffer, 0, new IntPtr(Buffer), (int)Math.Min(bytesRead, BytesToRead));
+                }
+                *BytesRead = bytesRead;
+            });
+        }
+
+        static unsafe UInt32 WriteFileProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, _LARGE_INTEGER* Position, void* Buffer,
+            UInt32 BytesToWrite, UInt32* BytesWritten)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                UInt32 bytesWritten = 0;
+                if (null != c.mOnWriteFileNative)
+                    c.mOnWriteFileNative(c, c.FileInfoOf(Fcb, null), Position->QuadPart, new IntPtr(Buffer), BytesToWrite, ref bytesWritten);
+                else if (null != c.mOnWriteFile)
+                {
+                    byte[] buffer = new byte[BytesToWrite];
+                    Marshal.Copy(new IntPtr(Buffer), buffer, 0, (int)BytesToWrite);
+                    c.mOnWriteFile(c, c.FileInfoOf(Fcb, null), Position->QuadPart, buffer, ref bytesWritten);
+                }
+                *BytesWritten = bytesWritten;
+            });
+        }
+
+        /// <summary>
+        /// One entry per call, from OnEnumerateDirectory with the handle's enumeration state. An
+        /// entry whose name does not fit FileNameBufferLength is kept in the Prior... fields and
+        /// answered with 122 and the length needed; the next call hands it again without calling
+        /// the handler. The end is 2 (ERROR_FILE_NOT_FOUND) for a listing that found nothing and
+        /// 18 (ERROR_NO_MORE_FILES) after the last entry. A nonzero Flags restarts the listing.
+        /// </summary>
+        static unsafe UInt32 EnumerateDirectoryProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, char* Mask,
+            UInt32 MaskLen, UInt32 Flags, UInt32 Index, UInt32 FileNameBufferLength, char* FileName, UInt32* FileNameLength,
+            char* ShortFileName, byte* ShortFileNameLength, _CBFSCONNECT_FILE_ATTRIBUTES* FileAttributes)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                CbFsEnumerationInfo enumInfo = HandleInfoOf(Ccb).EnumCtx;
+                string mask = new string(Mask, 0, (int)MaskLen);
+                string name = enumInfo.PriorFileName, shortName = enumInfo.PriorShortFileName;
+                DateTime creationTime = enumInfo.PriorCreationTime, lastAccessTime = enumInfo.PriorLastAccessTime;
+                DateTime lastWriteTime = enumInfo.PriorLastWriteTime, changeTime = enumInfo.PriorChangeTime;
+                Int64 endOfFile = enumInfo.PriorEndOfFile, allocationSize = enumInfo.PriorAllocationSize, fileId = enumInfo.PriorFileId;
+                UInt32 attributes = enumInfo.PriorFileAttributes, reparseTag = enumInfo.PriorReparseTag;
+
+                if (0 != Flags || !enumInfo.DirectoryEnumerationInProgress)
+                {
+                    enumInfo.EnumerationFound = 0;
+                    enumInfo.PriorBufferSmall = false;
+                }
+                if (!enumInfo.PriorBufferSmall)
+                {
+                    bool found = false;
+                    name = String.Empty;
+                    shortName = String.Empty;
+                    enumInfo.DirectoryEnumerationInProgress = true;
+                    if (null != c.mOnEnumerateDirectory)
+                        c.mOnEnumerateDirectory(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), enumInfo.DirectoryEnumerationContext,
+                            mask, Index, 0 != Flags, ref found, ref name, ref shortName, ref creationTime, ref lastAccessTime,
+                            ref lastWriteTime, ref changeTime, ref endOfFile, ref allocationSize, ref fileId, ref attributes,
+                            ref reparseTag);
+                    if (!found)
+                        throw new ECBFSConnectError(0 == enumInfo.EnumerationFound ? 2u : 18u);
+                    enumInfo.EnumerationFound++;
+                }
+
+                enumInfo.PriorBufferSmall = name.Length > FileNameBufferLength;
+                if (enumInfo.PriorBufferSmall)
+                {
+                    enumInfo.PriorMask = mask;
+                    enumInfo.PriorFlags = Flags;
+                    enumInfo.PriorIndex = Index;
+                    enumInfo.PriorBufferLength = FileNameBufferLength;
+                    enumInfo.PriorFileName = name;
+                    enumInfo.PriorShortFileName = shortName;
+                    enumInfo.PriorCreationTime = creationTime;
+                    enumInfo.PriorLastAccessTime = lastAccessTime;
+                    enumInfo.PriorLastWriteTime = lastWriteTime;
+                    enumInfo.PriorChangeTime = changeTime;
+                    enumInfo.PriorEndOfFile = endOfFile;
+                    enumInfo.PriorAllocationSize = allocationSize;
+                    enumInfo.PriorFileId = fileId;
+                    enumInfo.PriorFileAttributes = attributes;
+                    enumInfo.PriorReparseTag = reparseTag;
+                    *FileNameLength = (UInt32)name.Length;
+                    throw new ECBFSConnectError(122);
+                }
+                *FileNameLength = (UInt32)CopyName(name, FileName, (int)FileNameBufferLength);
+                *ShortFileNameLength = (byte)CopyName(shortName, ShortFileName, MAX_SHORT_NAME_LENGTH);
+                SetAttributes(FileAttributes, creationTime, lastAccessTime, lastWriteTime, changeTime, endOfFile, allocationSize,
+                    fileId, attributes, reparseTag);
+            });
+        }
+
+        /// <summary>
+        /// A null FCB flushes the whole volume, and OnFlushFile gets a null CBFileInfo.
+        /// </summary>
+        static unsafe UInt32 FlushProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnFlushFile)
+                    c.mOnFlushFile(c, c.FileInfoOf(Fcb, null));
             });
         }
     }
