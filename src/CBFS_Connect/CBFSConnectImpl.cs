@@ -168,6 +168,30 @@ namespace CBFS_Connect
             callbacks.WriteFile = Proxy(new CBWriteFileFuncADSwitchDelegate(WriteFileProxy));
             callbacks.EnumerateDirectory = Proxy(new CBEnumerateDirectoryFuncADSwitchDelegate(EnumerateDirectoryProxy));
             callbacks.Flush = Proxy(new CBFlushFuncADSwitchDelegate(FlushProxy));
+            callbacks.SetAllocationSize = Proxy(new CBSetAllocationSizeFuncADSwitchDelegate(SetAllocationSizeProxy));
+            callbacks.SetEndOfFile = Proxy(new CBSetEndOfFileFuncADSwitchDelegate(SetEndOfFileProxy));
+            callbacks.SetValidDataLength = Proxy(new CBSetValidDataLengthFuncADSwitchDelegate(SetValidDataLengthProxy));
+            callbacks.SetFileAttributes = Proxy(new CBSetFileAttributesFuncADSwitchDelegate(SetFileAttributesProxy));
+            callbacks.CanFileBeDeleted = Proxy(new CBCanFileBeDeletedFuncADSwitchDelegate(CanFileBeDeletedProxy));
+            callbacks.RenameOrMoveFile = Proxy(new CBRenameOrMoveFileFuncADSwitchDelegate(RenameOrMoveFileProxy));
+            callbacks.IsDirectoryEmpty = Proxy(new CBIsDirectoryEmptyFuncADSwitchDelegate(IsDirectoryEmptyProxy));
+            callbacks.GetFileNameByFileId = Proxy(new CBGetFileNameByFileIdFuncADSwitchDelegate(GetFileNameByFileIdProxy));
+            callbacks.GetFileSecurity = Proxy(new CBGetFileSecurityFuncADSwitchDelegate(GetFileSecurityProxy));
+            callbacks.SetFileSecurity = Proxy(new CBSetFileSecurityFuncADSwitchDelegate(SetFileSecurityProxy));
+            callbacks.EnumerateNamedStreams = Proxy(new CBEnumerateNamedStreamsFuncADSwitchDelegate(EnumerateNamedStreamsProxy));
+            callbacks.GetHardLinks = Proxy(new CBGetHardLinksFuncADSwitchDelegate(GetHardLinksProxy));
+            callbacks.CreateHardLink = Proxy(new CBCreateHardLinkFuncADSwitchDelegate(CreateHardLinkProxy));
+            callbacks.Fsctl = Proxy(new CBFsctlFuncADSwitchDelegate(FsctlProxy));
+            callbacks.QueryQuotas = Proxy(new CBQueryQuotasFuncADSwitchDelegate(QueryQuotasProxy));
+            callbacks.SetQuotas = Proxy(new CBSetQuotasFuncADSwitchDelegate(SetQuotasProxy));
+            callbacks.QueryQuotasControlInformation = Proxy(new CBQueryQuotasControlInformationFuncADSwitchDelegate(QueryQuotasControlInformationProxy));
+            callbacks.SetQuotasControlInformation = Proxy(new CBSetQuotasControlInformationFuncADSwitchDelegate(SetQuotasControlInformationProxy));
+            callbacks.SetReparsePoint = Proxy(new CBSetReparsePointFuncADSwitchDelegate(SetReparsePointProxy));
+            callbacks.GetReparsePoint = Proxy(new CBGetReparsePointFuncADSwitchDelegate(GetReparsePointProxy));
+            callbacks.DeleteReparsePoint = Proxy(new CBDeleteReparsePointFuncADSwitchDelegate(DeleteReparsePointProxy));
+            callbacks.GetReparseData = Proxy(new CBGetReparseDataFuncADSwitchDelegate(GetReparseDataProxy));
+            callbacks.LockFile = Proxy(new CBLockFileFuncADSwitchDelegate(LockFileProxy));
+            callbacks.UnlockFile = Proxy(new CBUnlockFileFuncADSwitchDelegate(UnlockFileProxy));
 
             CBFSCONNECT_MOUNT_PARAMS mountParams = new CBFSCONNECT_MOUNT_PARAMS();
             mountParams.SectorSize = mSectorSize;
@@ -596,11 +620,7 @@ namespace CBFS_Connect
                 if (null != c.mOnWriteFileNative)
                     c.mOnWriteFileNative(c, c.FileInfoOf(Fcb, null), Position->QuadPart, new IntPtr(Buffer), BytesToWrite, ref bytesWritten);
                 else if (null != c.mOnWriteFile)
-                {
-                    byte[] buffer = new byte[BytesToWrite];
-                    Marshal.Copy(new IntPtr(Buffer), buffer, 0, (int)BytesToWrite);
-                    c.mOnWriteFile(c, c.FileInfoOf(Fcb, null), Position->QuadPart, buffer, ref bytesWritten);
-                }
+                    c.mOnWriteFile(c, c.FileInfoOf(Fcb, null), Position->QuadPart, BytesOf(Buffer, BytesToWrite), ref bytesWritten);
                 *BytesWritten = bytesWritten;
             });
         }
@@ -684,6 +704,412 @@ namespace CBFS_Connect
             {
                 if (null != c.mOnFlushFile)
                     c.mOnFlushFile(c, c.FileInfoOf(Fcb, null));
+            });
+        }
+
+        /// <summary>
+        /// A copy of a native buffer; a null buffer gives an empty array.
+        /// </summary>
+        static unsafe byte[] BytesOf(void* Buffer, UInt32 Length)
+        {
+            byte[] value = new byte[null == Buffer ? 0 : Length];
+            if (0 != value.Length)
+                Marshal.Copy(new IntPtr(Buffer), value, 0, value.Length);
+            return value;
+        }
+
+        /// <summary>
+        /// Copies the first Length bytes of Value to a native buffer of Capacity bytes, or throws
+        /// 122 (ERROR_INSUFFICIENT_BUFFER) when they do not fit; the caller has already reported
+        /// the length needed.
+        /// </summary>
+        static unsafe void CopyBytes(byte[] Value, UInt32 Length, void* Buffer, UInt32 Capacity)
+        {
+            if (Length > Capacity)
+                throw new ECBFSConnectError(122);
+            if (0 != Length)
+                Marshal.Copy(Value, 0, new IntPtr(Buffer), (int)Length);
+        }
+
+        static DateTime FromFileTime(Int64 Value)
+        {
+            return 0 == Value ? GlobalObjects.NullDateTime : DateTime.FromFileTimeUtc(Value);
+        }
+
+        static unsafe UInt32 SetAllocationSizeProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, _LARGE_INTEGER* AllocationSize)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnSetAllocationSize)
+                    c.mOnSetAllocationSize(c, c.FileInfoOf(Fcb, null), AllocationSize->QuadPart);
+            });
+        }
+
+        static unsafe UInt32 SetEndOfFileProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, _LARGE_INTEGER* EndOfFile)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnSetEndOfFile)
+                    c.mOnSetEndOfFile(c, c.FileInfoOf(Fcb, null), EndOfFile->QuadPart);
+            });
+        }
+
+        static unsafe UInt32 SetValidDataLengthProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, _LARGE_INTEGER* ValidDataLength)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnSetValidDataLength)
+                    c.mOnSetValidDataLength(c, c.FileInfoOf(Fcb, null), ValidDataLength->QuadPart);
+            });
+        }
+
+        static unsafe UInt32 SetFileAttributesProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb,
+            _LARGE_INTEGER* CreationTime, _LARGE_INTEGER* LastAccessTime, _LARGE_INTEGER* LastWriteTime, _LARGE_INTEGER* ChangeTime,
+            UInt32 FileAttributes)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnSetFileAttributes)
+                    c.mOnSetFileAttributes(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), FromFileTime(CreationTime->QuadPart),
+                        FromFileTime(LastAccessTime->QuadPart), FromFileTime(LastWriteTime->QuadPart),
+                        FromFileTime(ChangeTime->QuadPart), FileAttributes);
+            });
+        }
+
+        /// <summary>
+        /// A file the handler says cannot be deleted is answered with 5 (ERROR_ACCESS_DENIED).
+        /// </summary>
+        static unsafe UInt32 CanFileBeDeletedProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                bool canBeDeleted = true;
+                if (null != c.mOnCanFileBeDeleted)
+                    c.mOnCanFileBeDeleted(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), ref canBeDeleted);
+                if (!canBeDeleted)
+                    throw new ECBFSConnectError(5);
+            });
+        }
+
+        /// <summary>
+        /// After the handler has renamed or moved the file, its CBFileInfo carries the new name.
+        /// </summary>
+        static unsafe UInt32 RenameOrMoveFileProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, char* NewFileName,
+            UInt32 NewFileNameLength, Int32 ReplaceIfExists)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                CBFileInfoImpl fileInfo = c.FileInfoOf(Fcb, null);
+                string newFileName = new string(NewFileName, 0, (int)NewFileNameLength);
+                if (null != c.mOnRenameOrMoveFile)
+                    c.mOnRenameOrMoveFile(c, fileInfo, newFileName, 0 != ReplaceIfExists);
+                fileInfo.FileName = newFileName;
+            });
+        }
+
+        /// <summary>
+        /// A directory that is not empty is answered with 145 (ERROR_DIR_NOT_EMPTY).
+        /// </summary>
+        static unsafe UInt32 IsDirectoryEmptyProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                bool isEmpty = true;
+                if (null != c.mOnIsDirectoryEmpty)
+                    c.mOnIsDirectoryEmpty(c, c.FileInfoOf(Fcb, null), ref isEmpty);
+                if (!isEmpty)
+                    throw new ECBFSConnectError(145);
+            });
+        }
+
+        /// <summary>
+        /// FileNameLength holds the buffer's size in characters on entry, and the name's length on
+        /// return, also when the name does not fit.
+        /// </summary>
+        static unsafe UInt32 GetFileNameByFileIdProxy(void* CbFsInstance, _LARGE_INTEGER FileId, char* FileName, UInt16* FileNameLength)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                string fileName = String.Empty;
+                if (null != c.mOnGetFileNameByFileId)
+                    c.mOnGetFileNameByFileId(c, FileId.QuadPart, ref fileName);
+                UInt16 capacity = *FileNameLength;
+                *FileNameLength = (UInt16)fileName.Length;
+                if (fileName.Length > capacity)
+                    throw new ECBFSConnectError(122);
+                CopyName(fileName, FileName, capacity);
+            });
+        }
+
+        static unsafe UInt32 GetFileSecurityProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb,
+            UInt32 SecurityInformation, void* SecurityDescriptor, UInt32 Length, UInt32* LengthNeeded)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                byte[] descriptor = new byte[Length];
+                UInt32 lengthNeeded = 0;
+                if (null != c.mOnGetFileSecurity)
+                    c.mOnGetFileSecurity(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), SecurityInformation, descriptor, ref lengthNeeded);
+                *LengthNeeded = lengthNeeded;
+                CopyBytes(descriptor, lengthNeeded, SecurityDescriptor, Length);
+            });
+        }
+
+        static unsafe UInt32 SetFileSecurityProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb,
+            UInt32 SecurityInformation, void* SecurityDescriptor, UInt32 Length)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnSetFileSecurity)
+                    c.mOnSetFileSecurity(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), SecurityInformation, BytesOf(SecurityDescriptor, Length));
+            });
+        }
+
+        /// <summary>
+        /// One stream per call, with the handle's enumeration state; closing the handle ends the
+        /// listing. The end is 2 when no stream was found and 18 after the last one.
+        /// </summary>
+        static unsafe UInt32 EnumerateNamedStreamsProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb,
+            UInt32 StreamNameBufferLength, char* StreamName, UInt32* StreamNameLength, _LARGE_INTEGER* StreamSize,
+            _LARGE_INTEGER* StreamAllocationSize)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                CbFsEnumerationInfo enumInfo = HandleInfoOf(Ccb).EnumCtx;
+                if (!enumInfo.StreamEnumerationInProgress)
+                {
+                    enumInfo.StreamEnumerationInProgress = true;
+                    enumInfo.AnyStreamFound = false;
+                }
+                bool found = false;
+                string streamName = String.Empty;
+                Int64 streamSize = 0, streamAllocationSize = 0;
+                if (null != c.mOnEnumerateNamedStreams)
+                    c.mOnEnumerateNamedStreams(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), enumInfo.NamedStreamsEnumerationContext,
+                        ref found, ref streamName, ref streamSize, ref streamAllocationSize);
+                if (!found)
+                    throw new ECBFSConnectError(enumInfo.AnyStreamFound ? 18u : 2u);
+                enumInfo.AnyStreamFound = true;
+                *StreamNameLength = (UInt32)streamName.Length;
+                if (streamName.Length > StreamNameBufferLength)
+                    throw new ECBFSConnectError(122);
+                CopyName(streamName, StreamName, streamName.Length);
+                StreamSize->QuadPart = streamSize;
+                StreamAllocationSize->QuadPart = streamAllocationSize;
+            });
+        }
+
+        /// <summary>
+        /// Fills Buffer with every link from repeated OnEnumerateHardLinks calls, then ends the
+        /// listing with OnCloseHardLinksEnumeration. Each entry, 8-byte aligned, is the offset of
+        /// the next (0 for the last), the name's length in characters, the parent's file ID and the
+        /// name. RequiredLength is the size of all entries.
+        /// </summary>
+        static unsafe UInt32 GetHardLinksProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, void* Buffer,
+            UInt32 BufferLength, UInt32* RequiredLength)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                CBFileInfoImpl fileInfo = c.FileInfoOf(Fcb, null);
+                CBHardLinksEnumerationInfoImpl enumInfo = new CBHardLinksEnumerationInfoImpl();
+                List<string> names = new List<string>();
+                List<Int64> parents = new List<Int64>();
+                try
+                {
+                    bool found = null != c.mOnEnumerateHardLinks;
+                    while (found)
+                    {
+                        string linkName = String.Empty;
+                        Int64 parentId = 0;
+                        found = false;
+                        c.mOnEnumerateHardLinks(c, fileInfo, HandleInfoOf(Ccb), enumInfo, ref found, ref linkName, ref parentId);
+                        if (found)
+                        {
+                            names.Add(linkName);
+                            parents.Add(parentId);
+                        }
+                    }
+                }
+                finally
+                {
+                    if (null != c.mOnCloseHardLinksEnumeration)
+                        c.mOnCloseHardLinksEnumeration(c, fileInfo, enumInfo);
+                }
+
+                UInt32 required = 0;
+                foreach (string linkName in names)
+                    required += (UInt32)(16 + linkName.Length * 2 + 7) & ~7u;
+                *RequiredLength = required;
+                if (required > BufferLength)
+                    throw new ECBFSConnectError(122);
+                byte* entry = (byte*)Buffer;
+                for (int i = 0; i < names.Count; i++)
+                {
+                    UInt32 size = (UInt32)(16 + names[i].Length * 2 + 7) & ~7u;
+                    *(UInt32*)entry = i + 1 < names.Count ? size : 0;
+                    *(UInt32*)(entry + 4) = (UInt32)names[i].Length;
+                    *(Int64*)(entry + 8) = parents[i];
+                    CopyName(names[i], (char*)(entry + 16), names[i].Length);
+                    entry += size;
+                }
+            });
+        }
+
+        static unsafe UInt32 CreateHardLinkProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, char* LinkName, UInt32 LinkNameLength)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnCreateHardLink)
+                    c.mOnCreateHardLink(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), new string(LinkName, 0, (int)LinkNameLength));
+            });
+        }
+
+        static unsafe UInt32 FsctlProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, UInt32 Code, void* InputBuffer,
+            UInt32 InputBufferLength, void* OutputBuffer, UInt32 OutputBufferLength, UInt32* BytesReturned)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                byte[] output = new byte[OutputBufferLength];
+                UInt32 bytesReturned = 0;
+                if (null != c.mOnFsctl)
+                    c.mOnFsctl(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), Code, BytesOf(InputBuffer, InputBufferLength), output, ref bytesReturned);
+                *BytesReturned = bytesReturned;
+                CopyBytes(output, bytesReturned, OutputBuffer, OutputBufferLength);
+            });
+        }
+
+        /// <summary>
+        /// On a volume handle: without a SID, one entry of the quota listing per call, which
+        /// closing the handle ends; with a SID, that user's quota.
+        /// </summary>
+        static unsafe UInt32 QueryQuotasProxy(void* CbFsInstance, CBFSCONNECT_CCB* Ccb, void* SID, UInt32 SIDLength, UInt32* QuotaFound,
+            _LARGE_INTEGER* QuotaUsed, _LARGE_INTEGER* QuotaThreshold, _LARGE_INTEGER* QuotaLimit, void* SIDOut, UInt32 SIDOutLength)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                CbFsEnumerationInfo enumInfo = HandleInfoOf(Ccb).EnumCtx;
+                if (null == SID)
+                    enumInfo.DiskQuotasEnumerationInProgress = true;
+                bool found = false;
+                Int64 quotaUsed = 0, quotaThreshold = 0, quotaLimit = 0;
+                byte[] sidOut = new byte[SIDOutLength];
+                if (null != c.mOnQueryQuotas)
+                    c.mOnQueryQuotas(c, HandleInfoOf(Ccb), enumInfo.DiskQuotasEnumerationContext, null == SID ? null : BytesOf(SID, SIDLength),
+                        ref found, ref quotaUsed, ref quotaThreshold, ref quotaLimit, sidOut);
+                *QuotaFound = found ? 1u : 0u;
+                QuotaUsed->QuadPart = quotaUsed;
+                QuotaThreshold->QuadPart = quotaThreshold;
+                QuotaLimit->QuadPart = quotaLimit;
+                CopyBytes(sidOut, SIDOutLength, SIDOut, SIDOutLength);
+            });
+        }
+
+        static unsafe UInt32 SetQuotasProxy(void* CbFsInstance, CBFSCONNECT_CCB* Ccb, void* SID, UInt32 SIDLength,
+            _LARGE_INTEGER* QuotaThreshold, _LARGE_INTEGER* QuotaLimit)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnSetQuotas)
+                    c.mOnSetQuotas(c, HandleInfoOf(Ccb), BytesOf(SID, SIDLength), QuotaThreshold->QuadPart, QuotaLimit->QuadPart);
+            });
+        }
+
+        static unsafe UInt32 QueryQuotasControlInformationProxy(void* CbFsInstance, CBFSCONNECT_CCB* Ccb, _LARGE_INTEGER* DefaultQuotaThreshold,
+            _LARGE_INTEGER* DefaultQuotaLimit, UInt32* FileSystemControlFlags)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                Int64 defaultQuotaThreshold = 0, defaultQuotaLimit = 0;
+                UInt32 fileSystemControlFlags = 0;
+                if (null != c.mOnQueryQuotasControlInformation)
+                    c.mOnQueryQuotasControlInformation(c, HandleInfoOf(Ccb), ref defaultQuotaThreshold, ref defaultQuotaLimit,
+                        ref fileSystemControlFlags);
+                DefaultQuotaThreshold->QuadPart = defaultQuotaThreshold;
+                DefaultQuotaLimit->QuadPart = defaultQuotaLimit;
+                *FileSystemControlFlags = fileSystemControlFlags;
+            });
+        }
+
+        static unsafe UInt32 SetQuotasControlInformationProxy(void* CbFsInstance, CBFSCONNECT_CCB* Ccb, _LARGE_INTEGER* DefaultQuotaThreshold,
+            _LARGE_INTEGER* DefaultQuotaLimit, UInt32 FileSystemControlFlags)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnSetQuotasControlInformation)
+                    c.mOnSetQuotasControlInformation(c, HandleInfoOf(Ccb), DefaultQuotaThreshold->QuadPart, DefaultQuotaLimit->QuadPart,
+                        FileSystemControlFlags);
+            });
+        }
+
+        static unsafe UInt32 SetReparsePointProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, void* Buffer, UInt32 BufferLength)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnSetReparsePoint)
+                    c.mOnSetReparsePoint(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), BytesOf(Buffer, BufferLength));
+            });
+        }
+
+        /// <summary>
+        /// BufferLength holds the buffer's size on entry and the reparse data's size on return.
+        /// </summary>
+        static unsafe UInt32 GetReparsePointProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, void* Buffer, UInt32* BufferLength)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                UInt32 capacity = *BufferLength, length = 0;
+                byte[] reparseBuffer = new byte[capacity];
+                if (null != c.mOnGetReparsePoint)
+                    c.mOnGetReparsePoint(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), reparseBuffer, ref length);
+                *BufferLength = length;
+                CopyBytes(reparseBuffer, length, Buffer, capacity);
+            });
+        }
+
+        static unsafe UInt32 DeleteReparsePointProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, void* Buffer, UInt32 BufferLength)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnDeleteReparsePoint)
+                    c.mOnDeleteReparsePoint(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), BytesOf(Buffer, BufferLength));
+            });
+        }
+
+        /// <summary>
+        /// Reads a file's reparse data by name; ReparseDataLength is in and out as in GetReparsePoint.
+        /// </summary>
+        static unsafe UInt32 GetReparseDataProxy(void* CbFsInstance, char* FileName, UInt32 FileNameLength, byte* ReparseData,
+            UInt32* ReparseDataLength)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                UInt32 capacity = *ReparseDataLength, length = 0;
+                byte[] reparseData = new byte[capacity];
+                if (null != c.mOnGetReparseData)
+                    c.mOnGetReparseData(c, new string(FileName, 0, (int)FileNameLength), reparseData, ref length);
+                *ReparseDataLength = length;
+                CopyBytes(reparseData, length, ReparseData, capacity);
+            });
+        }
+
+        static unsafe UInt32 LockFileProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, _LARGE_INTEGER* ByteOffset,
+            _LARGE_INTEGER* Length, UInt32 Key, Int32 ExlusiveLock, Int32 FaileImmediately)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnLockFile)
+                    c.mOnLockFile(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), ByteOffset->QuadPart, Length->QuadPart, Key,
+                        0 != ExlusiveLock, 0 != FaileImmediately);
+            });
+        }
+
+        static unsafe UInt32 UnlockFileProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, _LARGE_INTEGER* ByteOffset,
+            _LARGE_INTEGER* Length, UInt32 Key)
+        {
+            return Call(CbFsInstance, c =>
+            {
+                if (null != c.mOnUnlockFile)
+                    c.mOnUnlockFile(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), ByteOffset->QuadPart, Length->QuadPart, Key);
             });
         }
     }
