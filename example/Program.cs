@@ -25,7 +25,6 @@ class Program
         {
             disk.OnGetVolumeSize = (CBFSConnect sender, ref long total, ref long available) => { total = 2048; available = 2048; };
             disk.OnGetVolumeLabel = (CBFSConnect sender, ref string label) => label = "Example";
-            disk.OnMount = sender => Console.WriteLine("Mounted");
             disk.CreateStorage();
             disk.MountMedia(30000);
             disk.AddMountingPoint("Z:");

@@ -104,7 +104,7 @@ internal unsafe class NativeStorage
         return entries;
     }
 
-    static T* Alloc<T>() where T : struct
+    static T* Alloc<T>() where T : unmanaged
     {
         T* block = (T*)Marshal.AllocHGlobal(Marshal.SizeOf(typeof(T))).ToPointer();
         *block = default(T);
