@@ -142,6 +142,7 @@ public unsafe class MediaTests
         NativeStorage native;
         CBFSConnect cbfs = Behind.Mounted(out native, c => c.OnStorageEjected = s => ejected = true);
         cbfs.AddMountingPoint("E:");
+        Assert.Equal(5, Behind.Code(() => cbfs.DeleteStorage()));
         native.Eject();
         Assert.True(ejected);
         Assert.False(cbfs.Active);

@@ -612,10 +612,6 @@ namespace CBFS_Connect
                     UInt32 symLinkType = 0;
                     LUID adapter = new LUID();
 
-                    // The destroyed notification is unset first, so tearing the storage down below
-                    // does not signal the event this method is about to close.
-                    Module1.CbFsUnsetStorageDestroyedNotification(mStorageID);
-
                     // a placeholder to last index of mounting points
                     int mountPointIndex = GetMountingPointCount() - 1;
 
@@ -625,6 +621,10 @@ namespace CBFS_Connect
                     {
                         throw new ECBFSConnectError(5);
                     }
+                    // The destroyed notification is unset once the refusal above has passed, so
+                    // tearing the storage down below does not signal the event this method is about
+                    // to close.
+                    Module1.CbFsUnsetStorageDestroyedNotification(mStorageID);
                     // check if disk is mounted
                     if (Active && 0 == Module1.CbFsDeregisterCallback(mStorageID, ForceUnmount ? (int)1 : (int)0))
                     {
