@@ -52,6 +52,18 @@ internal static unsafe class Module1
         return mLastError;
     }
 
+    /// <summary>
+    /// Applies Set to the storage and answers 1, or answers 0 when StorageId names none.
+    /// </summary>
+    static int Change(UInt32 StorageId, Action<NativeStorage> Set)
+    {
+        NativeStorage storage = Storage(StorageId);
+        if (storage == null)
+            return 0;
+        Set(storage);
+        return 1;
+    }
+
     static NativeStorage Storage(UInt32 StorageId)
     {
         NativeStorage storage;
@@ -162,11 +174,7 @@ internal static unsafe class Module1
 
     public static int CbFsUnsetStorageDestroyedNotification(UInt32 StorageId)
     {
-        NativeStorage storage = Storage(StorageId);
-        if (storage == null)
-            return 0;
-        storage.DestroyedEvent = null;
-        return 1;
+        return Change(StorageId, storage => storage.DestroyedEvent = null);
     }
 
     public static int CbFsDestroyStorage(UInt32 StorageId)
@@ -229,11 +237,7 @@ internal static unsafe class Module1
 
     public static int CbFsResetIcon(UInt32 StorageId)
     {
-        NativeStorage storage = Storage(StorageId);
-        if (storage == null)
-            return 0;
-        storage.Icon = null;
-        return 1;
+        return Change(StorageId, storage => storage.Icon = null);
     }
 
     public static int CbFsIconInstalled(char* IconId)
@@ -434,11 +438,7 @@ internal static unsafe class Module1
 
     public static int CbFsEnableProcessRestriction(UInt32 StorageId, int Enable)
     {
-        NativeStorage storage = Storage(StorageId);
-        if (storage == null)
-            return 0;
-        storage.Params.ProcessRestrictions = Enable != 0 ? 1 : 0;
-        return 1;
+        return Change(StorageId, storage => storage.Params.ProcessRestrictions = Enable != 0 ? 1 : 0);
     }
 
     public static int CbFsDisableRouteCache(UInt32 StorageId, int InvalidateRoutedFiles)
@@ -490,20 +490,12 @@ internal static unsafe class Module1
 
     public static int CbFsSetICachePolicy(UInt32 StorageId, UInt32 Policy)
     {
-        NativeStorage storage = Storage(StorageId);
-        if (storage == null)
-            return 0;
-        storage.CachePolicy |= Policy;
-        return 1;
+        return Change(StorageId, storage => storage.CachePolicy |= Policy);
     }
 
     public static int CbFsClearICachePolicy(UInt32 StorageId, UInt32 Policy)
     {
-        NativeStorage storage = Storage(StorageId);
-        if (storage == null)
-            return 0;
-        storage.CachePolicy &= ~Policy;
-        return 1;
+        return Change(StorageId, storage => storage.CachePolicy &= ~Policy);
     }
 
     /// <summary>
@@ -523,56 +515,32 @@ internal static unsafe class Module1
 
     public static int CbFsSetMaxReadBlockSize(UInt32 StorageId, UInt32 Size)
     {
-        NativeStorage storage = Storage(StorageId);
-        if (storage == null)
-            return 0;
-        storage.Params.MaxReadBlockSize = Size;
-        return 1;
+        return Change(StorageId, storage => storage.Params.MaxReadBlockSize = Size);
     }
 
     public static int CbFsSetMaxWriteBlockSize(UInt32 StorageId, UInt32 Size)
     {
-        NativeStorage storage = Storage(StorageId);
-        if (storage == null)
-            return 0;
-        storage.Params.MaxWriteBlockSize = Size;
-        return 1;
+        return Change(StorageId, storage => storage.Params.MaxWriteBlockSize = Size);
     }
 
     public static int CbFsSetMetaDataCacheSize(UInt32 StorageId, UInt32 Size)
     {
-        NativeStorage storage = Storage(StorageId);
-        if (storage == null)
-            return 0;
-        storage.Params.MetaDataCacheSize = Size;
-        return 1;
+        return Change(StorageId, storage => storage.Params.MetaDataCacheSize = Size);
     }
 
     public static int CbFsDisableMetaDataCache(UInt32 StorageId, int Disable)
     {
-        NativeStorage storage = Storage(StorageId);
-        if (storage == null)
-            return 0;
-        storage.Params.MetaDataCacheEnabled = Disable != 0 ? 0 : 1;
-        return 1;
+        return Change(StorageId, storage => storage.Params.MetaDataCacheEnabled = Disable != 0 ? 0 : 1);
     }
 
     public static int CbFsDisableNonexistentFilesCache(UInt32 StorageId, int Disable)
     {
-        NativeStorage storage = Storage(StorageId);
-        if (storage == null)
-            return 0;
-        storage.Params.NonexistentFilesCacheEnabled = Disable != 0 ? 0 : 1;
-        return 1;
+        return Change(StorageId, storage => storage.Params.NonexistentFilesCacheEnabled = Disable != 0 ? 0 : 1);
     }
 
     public static int CbFsSetNonexistentFilesCacheSize(UInt32 StorageId, UInt32 Size)
     {
-        NativeStorage storage = Storage(StorageId);
-        if (storage == null)
-            return 0;
-        storage.Params.NonexistentFilesCacheSize = Size;
-        return 1;
+        return Change(StorageId, storage => storage.Params.NonexistentFilesCacheSize = Size);
     }
 
     public static int CbFsSetMaxFileSize(UInt32 StorageId, Int64 Size)
