@@ -40,6 +40,8 @@ public unsafe class FileTests
             Assert.Equal(60000u, native.Vcb->Timeout);
             Assert.Equal(5023, Behind.Code(() => cbfs.GetHandleInfo()));
             Assert.Equal(IntPtr.Zero, cbfs.GetOriginatorToken());
+            second->CreatorToken = null;
+            Assert.Equal(1008, Behind.Code(() => CBHandleInfoImpl.FromPointer(second->Context).GetCreatorToken()));
 
             native.Close(first, false);
             Assert.Single(((CBFileInfoImpl)created[0]).OpenedHandles());
