@@ -48,7 +48,7 @@ public partial class CBOpenedFilesSnapshotImpl : CBOpenedFilesSnapshot, IDisposa
             processNameLength = mProcessNameLength;
             int retVal = Module1.CbFsGetNextOpenedFile(mSnapshot.DangerousGetHandle().ToPointer(), mFileNameBuf, &fileNameLength,
                 mProcNameBuf, &processNameLength, &processId, &handleCount, &openCount, &handleClosed);
-            uint errCode = Module1.id();
+            uint errCode = Module1.GetLastError();
             if (retVal != 0)
                 break;
             if (errCode == 18) // ERROR_NO_MORE_FILES

@@ -7,7 +7,7 @@ using System.Threading;
 /// Stand-in for the Windows-only native file-system library and its kernel driver, which can't
 /// be had here, and for the few Win32 and C++ runtime calls the component makes. Each answer comes
 /// from the inputs and the state kept in NativeStorage; a failing call returns 0 and sets the
-/// thread's last error, read back through id() and CbFsGetLastError(). The licence check,
+/// thread's last error, read back through GetLastError() and CbFsGetLastError(). The licence check,
 /// CbFsInitialize, always refuses: no key is valid here.
 /// </summary>
 internal static unsafe class Module1
@@ -42,7 +42,7 @@ internal static unsafe class Module1
         return 0;
     }
 
-    public static UInt32 id()
+    public static UInt32 GetLastError()
     {
         return mLastError;
     }

@@ -520,7 +520,7 @@ namespace CBFS_Connect
             if(null != pByte)
             {
                 int retVal = Module1.CbFsInitialize(pByte);
-                errCode = Module1.id();
+                errCode = Module1.GetLastError();
                 // The buffer is freed before the result is checked, so it is released on failure
                 // as well as on success.
                 Marshal.FreeHGlobal((IntPtr)pByte);
@@ -552,7 +552,7 @@ namespace CBFS_Connect
                 throw new ECBFSConnectError(Module1.ERROR_NOT_ENOUGH_MEMORY);
             }
             int retVal = Module1.CbFsSetIcon(mStorageID, pChar);
-            errCode = Module1.id();
+            errCode = Module1.GetLastError();
             Marshal.FreeHGlobal((IntPtr)pChar);
 
             if (0 == retVal)
@@ -564,7 +564,7 @@ namespace CBFS_Connect
             CheckActive();
 
             int retVal = Module1.CbFsResetIcon(mStorageID);
-            UInt32 errCode = Module1.id();
+            UInt32 errCode = Module1.GetLastError();
 
             if (0 == retVal)
                 throw new ECBFSConnectError(errCode);
@@ -628,7 +628,7 @@ namespace CBFS_Connect
                     // check if disk is mounted
                     if (Active && 0 == Module1.CbFsDeregisterCallback(mStorageID, ForceUnmount ? (int)1 : (int)0))
                     {
-                        throw new ECBFSConnectError(Module1.id());
+                        throw new ECBFSConnectError(Module1.GetLastError());
                     }
 
                     // try to delete all remaining mounting points, use last index
@@ -646,7 +646,7 @@ namespace CBFS_Connect
                     // delete storage
                     if (0 == Module1.CbFsDestroyStorage(mStorageID))
                     {
-                        throw new ECBFSConnectError( Module1.id() );
+                        throw new ECBFSConnectError( Module1.GetLastError() );
                     }
                     // The handle is closed only after the storage is destroyed. If destroying
                     // throws, the handle and mStorageID are both left as they were.
@@ -728,7 +728,7 @@ namespace CBFS_Connect
 
             if (0 == Module1.CbFsDeregisterCallback(mStorageID, ForceUnmount ? (int)1 : (int)0))
             {
-                throw new ECBFSConnectError(Module1.id());
+                throw new ECBFSConnectError(Module1.GetLastError());
             }
         }
 
@@ -752,7 +752,7 @@ namespace CBFS_Connect
             pChar = (char*)IconIdPtr.ToPointer();
 
             int retVal = Module1.CbFsCreateSimpleSymLink(mStorageID, pChar);
-            errCode = Module1.id();
+            errCode = Module1.GetLastError();
             if (pChar != null)
             {
                 Marshal.FreeHGlobal((IntPtr)pChar);
@@ -853,7 +853,7 @@ namespace CBFS_Connect
                 return CBHandleInfoImpl.FromPointer(*(void**)ccb);
             }
             else
-                if (Module1.id() == 5023)
+                if (Module1.GetLastError() == 5023)
                 {
                     throw new ECBFSConnectError(5023);
                 }
@@ -889,7 +889,7 @@ namespace CBFS_Connect
 
         public static UInt32 GetLastWin32Error()
         {
-            return Module1.id();
+            return Module1.GetLastError();
         }
 
         /// <summary>
@@ -911,7 +911,7 @@ namespace CBFS_Connect
                 {
                     if (0 == Module1.CbFsAddAccessGrantedProcessById(mStorageID, (UInt32)ProcessId,
                         IncludeChildren ? (int)1 : (int)0, (UInt32)DesiredAccess))
-                        throw new ECBFSConnectError( Module1.id() );
+                        throw new ECBFSConnectError( Module1.GetLastError() );
                     return;
                 }
             }
@@ -927,7 +927,7 @@ namespace CBFS_Connect
             {
                 retVal = Module1.CbFsAddAccessGrantedProcessByName(mStorageID, pChar,
                     IncludeChildren ? (int)1 : (int)0, (UInt32)DesiredAccess);
-                errCode = Module1.id();
+                errCode = Module1.GetLastError();
                 Marshal.FreeHGlobal((IntPtr)pChar);
             }
             else
@@ -958,7 +958,7 @@ namespace CBFS_Connect
                 {
                     if (0 == Module1.CbFsAddAccessDeniedProcessById(mStorageID, (UInt32)ProcessId,
                         IncludeChildren ? (int)1 : (int)0, (UInt32)DesiredAccess))
-                        throw new ECBFSConnectError( Module1.id() );
+                        throw new ECBFSConnectError( Module1.GetLastError() );
                     return;
                 }
             }
@@ -974,7 +974,7 @@ namespace CBFS_Connect
             {
                 retVal = Module1.CbFsAddAccessDeniedProcessByName(mStorageID, pChar,
                     IncludeChildren ? (int)1 : (int)0, (UInt32)DesiredAccess);
-                errCode = Module1.id();
+                errCode = Module1.GetLastError();
                 Marshal.FreeHGlobal((IntPtr)pChar);
             }
             else
@@ -1004,7 +1004,7 @@ namespace CBFS_Connect
                 if (0 != ProcessId)
                 {
                     if (0 == Module1.CbFsRemoveAccessGrantedProcessById(mStorageID, (UInt32)ProcessId))
-                        throw new ECBFSConnectError(Module1.id());
+                        throw new ECBFSConnectError(Module1.GetLastError());
                     return;
                 }
             }
@@ -1019,7 +1019,7 @@ namespace CBFS_Connect
             if (null != pChar)
             {
                 retVal = Module1.CbFsRemoveAccessGrantedProcessByName(mStorageID, pChar);
-                errCode = Module1.id();
+                errCode = Module1.GetLastError();
                 Marshal.FreeHGlobal((IntPtr)pChar);
             }
             else
@@ -1049,7 +1049,7 @@ namespace CBFS_Connect
                 if (0 != ProcessId)
                 {
                     if (0 == Module1.CbFsRemoveAccessDeniedProcessById(mStorageID, (UInt32)ProcessId))
-                        throw new ECBFSConnectError(Module1.id());
+                        throw new ECBFSConnectError(Module1.GetLastError());
                     return;
                 }
             }
@@ -1064,7 +1064,7 @@ namespace CBFS_Connect
             if (null != pChar)
             {
                 retVal = Module1.CbFsRemoveAccessDeniedProcessByName(mStorageID, pChar);
-                errCode = Module1.id();
+                errCode = Module1.GetLastError();
                 Marshal.FreeHGlobal((IntPtr)pChar);
             }
             else
@@ -1087,7 +1087,7 @@ namespace CBFS_Connect
         {
             CheckActive();
             if (0 == Module1.CbFsDisableRouteCache(mStorageID, InvalidateRoutedFiles ? (int)1 : (int)0))
-                throw new ECBFSConnectError( Module1.id() );
+                throw new ECBFSConnectError( Module1.GetLastError() );
         }
 
         [return: MarshalAs(UnmanagedType.U1)] public unsafe static bool IsMatchMask(string Name, string Mask,
@@ -1155,7 +1155,7 @@ namespace CBFS_Connect
                 {
                     retVal = Module1.CbFsClearICachePolicy(mStorageID, 1);
                 }
-                UInt32 errCode = Module1.id();
+                UInt32 errCode = Module1.GetLastError();
                 if (retVal == 0)
                 {
                     throw new ECBFSConnectError(errCode);
@@ -1178,7 +1178,7 @@ namespace CBFS_Connect
                 {
                     retVal = Module1.CbFsClearICachePolicy(mStorageID, 2);
                 }
-                UInt32 errCode = Module1.id();
+                UInt32 errCode = Module1.GetLastError();
                 if (retVal == 0)
                 {
                     throw new ECBFSConnectError(errCode);
@@ -1342,7 +1342,7 @@ namespace CBFS_Connect
                 {
                     if (0 == Module1.CbFsEnableProcessRestriction(mStorageID, value ? (int)1 : (int)0))
                     {
-                        throw new ECBFSConnectError(Module1.id());
+                        throw new ECBFSConnectError(Module1.GetLastError());
                     }
                 }
             }
@@ -1557,7 +1557,7 @@ namespace CBFS_Connect
                 {
                     if (0 == Module1.CbFsSetMetaDataCacheSize(mStorageID, value))
                     {
-                        throw new ECBFSConnectError(Module1.id());
+                        throw new ECBFSConnectError(Module1.GetLastError());
                     }
                 }
                 mMetaDataCacheSize = value;
@@ -1575,7 +1575,7 @@ namespace CBFS_Connect
                     int arg = value ? (int)0 : (int)1;
                     if (0 == Module1.CbFsDisableMetaDataCache(mStorageID, arg))
                     {
-                        throw new ECBFSConnectError(Module1.id());
+                        throw new ECBFSConnectError(Module1.GetLastError());
                     }
                 }
                 mMetaDataCacheEnabled = value;
@@ -1612,7 +1612,7 @@ namespace CBFS_Connect
                     }
                     if (0 == Module1.CbFsSetICacheType(mStorageID, cacheType, mFileCacheSize))
                     {
-                        throw new ECBFSConnectError( Module1.id() );
+                        throw new ECBFSConnectError( Module1.GetLastError() );
                     }
                 }
                 // Updated only after a successful native call. When inactive, the value is simply
@@ -1644,7 +1644,7 @@ namespace CBFS_Connect
 
                     if (0 == Module1.CbFsSetICacheType(mStorageID, cacheType, mFileCacheSize))
                     {
-                        throw new ECBFSConnectError( Module1.id() );
+                        throw new ECBFSConnectError( Module1.GetLastError() );
                     }
                 }
                 mFileCacheType = value;
@@ -1661,7 +1661,7 @@ namespace CBFS_Connect
                     int arg = value ? (int)0 : (int)1;
                     if (0 == Module1.CbFsDisableNonexistentFilesCache(mStorageID, arg))
                     {
-                        throw new ECBFSConnectError(Module1.id());
+                        throw new ECBFSConnectError(Module1.GetLastError());
                     }
                 }
                 mNonexistentFilesCacheEnabled = value;
@@ -1677,7 +1677,7 @@ namespace CBFS_Connect
                 {
                     if (0 == Module1.CbFsSetNonexistentFilesCacheSize(mStorageID, value))
                     {
-                        throw new ECBFSConnectError(Module1.id());
+                        throw new ECBFSConnectError(Module1.GetLastError());
                     }
                 }
                 mNonexistentFilesCacheSize = value;
@@ -1778,7 +1778,7 @@ namespace CBFS_Connect
                     }
                     else
                     {
-                        throw new ECBFSConnectError( Module1.id() );
+                        throw new ECBFSConnectError( Module1.GetLastError() );
                     }
                 }
                 else

@@ -71,7 +71,7 @@ namespace CBFS_Connect
             IntPtr keyPtr = Marshal.StringToHGlobalUni(mLicenseKey);
             int retVal = Module1.CbFsCreateStorage((UInt32)mStorageType, (UInt32)mStorageCharacteristics, mStorageGuid,
                 (char*)keyPtr.ToPointer(), &storageId);
-            UInt32 errCode = Module1.id();
+            UInt32 errCode = Module1.GetLastError();
             Marshal.FreeHGlobal(keyPtr);
 
             if (0 == retVal)
@@ -86,7 +86,7 @@ namespace CBFS_Connect
             CheckActive();
             int count;
             if (0 == Module1.CbFsGetMountingPointCount(mStorageID, &count))
-                throw new ECBFSConnectError(Module1.id());
+                throw new ECBFSConnectError(Module1.GetLastError());
             return count;
         }
 
@@ -102,7 +102,7 @@ namespace CBFS_Connect
             LUID authenticationId;
             char* pChar = Module1.CbFsGetMountingPoint(mStorageID, Index, &flags, &authenticationId);
             if (null == pChar)
-                throw new ECBFSConnectError(Module1.id());
+                throw new ECBFSConnectError(Module1.GetLastError());
 
             MountingPoint = new string(pChar);
             Flags = flags;
@@ -115,7 +115,7 @@ namespace CBFS_Connect
 
             IntPtr MountingPointPtr = Marshal.StringToHGlobalUni(MountingPoint);
             int retVal = Module1.CbFsDeleteSymLink(mStorageID, (char*)MountingPointPtr.ToPointer(), Flags, AuthenticationId);
-            UInt32 errCode = Module1.id();
+            UInt32 errCode = Module1.GetLastError();
             Marshal.FreeHGlobal(MountingPointPtr);
 
             if (0 == retVal)
@@ -131,7 +131,7 @@ namespace CBFS_Connect
 
             void* snapshot = Module1.CbFsCreateOpenedFilesSnapshot(mStorageID);
             if (null == snapshot)
-                throw new ECBFSConnectError(Module1.id());
+                throw new ECBFSConnectError(Module1.GetLastError());
 
             return new CBOpenedFilesSnapshotImpl(new SafeFileHandle(new IntPtr(snapshot), true));
         }
@@ -231,7 +231,7 @@ namespace CBFS_Connect
             IntPtr fileSystemNamePtr = Marshal.StringToHGlobalUni(mFileSystemName);
             mountParams.FileSystemName = (char*)fileSystemNamePtr.ToPointer();
             int retVal = Module1.CbFsRegisterCallbacks(mStorageID, &callbacks, &mountParams, mCbFsUserContext, (UInt32)Timeout);
-            UInt32 errCode = Module1.id();
+            UInt32 errCode = Module1.GetLastError();
             Marshal.FreeHGlobal(fileSystemNamePtr);
 
             if (0 == retVal)
