@@ -2381,15 +2381,15 @@ namespace CBFS_Connect
 		/// block, so base disposal still runs.
 		/// </summary>
 		[HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool calling)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if( calling )
+            if( disposing )
             {
                 // Native cleanup runs first. The finally block ensures the component base is
                 // disposed even if that cleanup throws.
                 try
                 {
-                    ig();
+                    ReleaseResources();
                 }
                 finally
                 {

@@ -13,7 +13,8 @@ namespace CBFS_Connect
     {
         /// <summary>
         /// Defaults for a new component: no storage (the 0xFFFFFFFF sentinel) and 512-byte sectors.
-        /// The GCHandle in mCbFsUserContext lets the proxies find this component again; ig frees it.
+        /// The GCHandle in mCbFsUserContext lets the proxies find this component again;
+        /// ReleaseResources frees it.
         /// </summary>
         unsafe void ObjectInit()
         {
@@ -31,7 +32,7 @@ namespace CBFS_Connect
         /// <summary>
         /// Teardown for Dispose: the storage goes with its mounting points, then the GCHandle.
         /// </summary>
-        unsafe void ig()
+        unsafe void ReleaseResources()
         {
             try
             {

@@ -96,7 +96,7 @@ namespace CBFS_Connect
 			}
 		}
 		#region IDisposable Membrs
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool s)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
 		}
 		
