@@ -36,9 +36,9 @@ internal class CBFileInfoImpl : CBFileInfo, System.IDisposable
     }
 
     /// <summary>
-    /// A method named like the base class, not a constructor; it only empties the handle list.
+    /// Empties the list of handles open on the file.
     /// </summary>
-    void CBFileInfo()
+    void ClearHandles()
     {
         mCcbContextList.Clear();
     }

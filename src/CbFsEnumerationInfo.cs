@@ -26,7 +26,7 @@ public class CbFsEnumerationInfo
     uint mPriorFlags, mPriorIndex, mEnumerationFound, mPriorBufferLength, mPriorFileAttributes, mPriorReparseTag;
     DateTime mPriorCreationTime, mPriorLastAccessTime, mPriorLastWriteTime, mPriorChangeTime;
     long mPriorEndOfFile, mPriorAllocationSize, mPriorFileId;
-    bool mEnumerationInProgress;
+    bool mDirectoryEnumerationInProgress;
     CBNamedStreamsEnumerationInfo mStreamEnumerationContext;
     bool mAnyStreamFound;
     bool mStreamEnumerationInProgress;
@@ -54,7 +54,7 @@ public class CbFsEnumerationInfo
         mPriorFileId = 0;
         mPriorFileAttributes = 0;
         mPriorReparseTag = 0;
-        mEnumerationInProgress = false;
+        mDirectoryEnumerationInProgress = false;
         mAnyStreamFound = false;
         mStreamEnumerationInProgress = false;
         mDiskQuotasEnumerationInProgress = false;
@@ -270,21 +270,18 @@ public class CbFsEnumerationInfo
             mEnumerationFound = value;
         }
     }
-    /// <summary>
-    /// Exposes mEnumerationInProgress; the property name and the field name differ.
-    /// </summary>
     public bool DirectoryEnumerationInProgress
     {
         [return: MarshalAs(UnmanagedType.U1)]
         get
         {
-            return mEnumerationInProgress;
+            return mDirectoryEnumerationInProgress;
         }
 
         [param: MarshalAs(UnmanagedType.U1)]
         set
         {
-            mEnumerationInProgress = value;
+            mDirectoryEnumerationInProgress = value;
         }
     }
 

@@ -53,7 +53,7 @@ internal unsafe delegate UInt32 CBIsDirectoryEmptyFuncADSwitchDelegate(void* CbF
 /// <summary>
 /// The lock flags are 32-bit integers, so any nonzero value means true.
 /// </summary>
-internal unsafe delegate UInt32 CBLockFileFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, _LARGE_INTEGER* ByteOffset, _LARGE_INTEGER* Length, UInt32 Key, Int32 ExlusiveLock, Int32 FaileImmediately);
+internal unsafe delegate UInt32 CBLockFileFuncADSwitchDelegate(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, _LARGE_INTEGER* ByteOffset, _LARGE_INTEGER* Length, UInt32 Key, Int32 ExclusiveLock, Int32 FailImmediately);
 /// <summary>
 /// Mount is the only delegate here that takes the volume block first and the instance second;
 /// callers must keep that order.

@@ -748,8 +748,8 @@ namespace CBFS_Connect
             char* pChar;
             UInt32 errCode;
 
-            IntPtr IconIdPtr = Marshal.StringToHGlobalUni(MountingPoint);
-            pChar = (char*)IconIdPtr.ToPointer();
+            IntPtr MountingPointPtr = Marshal.StringToHGlobalUni(MountingPoint);
+            pChar = (char*)MountingPointPtr.ToPointer();
 
             int retVal = Module1.CbFsCreateSimpleSymLink(mStorageID, pChar);
             errCode = Module1.GetLastError();

@@ -1094,13 +1094,13 @@ namespace CBFS_Connect
         }
 
         static unsafe UInt32 LockFileProxy(void* CbFsInstance, CBFSCONNECT_FCB* Fcb, CBFSCONNECT_CCB* Ccb, _LARGE_INTEGER* ByteOffset,
-            _LARGE_INTEGER* Length, UInt32 Key, Int32 ExlusiveLock, Int32 FaileImmediately)
+            _LARGE_INTEGER* Length, UInt32 Key, Int32 ExclusiveLock, Int32 FailImmediately)
         {
             return Call(CbFsInstance, c =>
             {
                 if (null != c.mOnLockFile)
                     c.mOnLockFile(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), ByteOffset->QuadPart, Length->QuadPart, Key,
-                        0 != ExlusiveLock, 0 != FaileImmediately);
+                        0 != ExclusiveLock, 0 != FailImmediately);
             });
         }
 
