@@ -70,8 +70,7 @@ internal class CBFileInfoImpl : CBFileInfo, System.IDisposable
     {
         get
         {
-            IntPtr result = new IntPtr(mFileContext);
-            return result;
+            return new IntPtr(mFileContext);
         }
         set
         {
@@ -144,20 +143,17 @@ internal class CBFileInfoImpl : CBFileInfo, System.IDisposable
     {
         // The GCHandle keeps this object alive while only native code refers to it; FreePointer
         // must be called once for each pointer.
-        IntPtr ptrIntPtr = GCHandle.ToIntPtr(GCHandle.Alloc(Value));
-        return ptrIntPtr.ToPointer();
+        return GCHandle.ToIntPtr(GCHandle.Alloc(Value)).ToPointer();
     }
     // static
     public static unsafe void FreePointer(void* Value)
     {
-        GCHandle gch = GCHandle.FromIntPtr(new IntPtr(Value));
-        gch.Free();
+        GCHandle.FromIntPtr(new IntPtr(Value)).Free();
     }
     // static
     public static unsafe CBFileInfoImpl FromPointer(void* Value)
     {
-        GCHandle gch = GCHandle.FromIntPtr(new IntPtr(Value));
-        return (CBFileInfoImpl)(gch.Target);
+        return (CBFileInfoImpl)GCHandle.FromIntPtr(new IntPtr(Value)).Target;
     }
 
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -162,23 +162,20 @@ class CBHandleInfoImpl : CBHandleInfo, System.IDisposable
     {
         // The GCHandle keeps this object alive while native code holds only the pointer; every
         // AllocPointer needs a matching FreePointer or the object is never collected.
-        IntPtr ptrIntPtr = GCHandle.ToIntPtr(GCHandle.Alloc(Value));
-        return ptrIntPtr.ToPointer();
+        return GCHandle.ToIntPtr(GCHandle.Alloc(Value)).ToPointer();
     }
     // static
     public static unsafe void FreePointer(void* Value)
     {
         // The pointer is invalid after this call; FromPointer must not be used on it again.
-        GCHandle gch = GCHandle.FromIntPtr(new IntPtr(Value));
-        gch.Free();
+        GCHandle.FromIntPtr(new IntPtr(Value)).Free();
     }
     //static
     public static unsafe CBHandleInfoImpl FromPointer(void* Value)
     {
-        GCHandle gch = GCHandle.FromIntPtr(new IntPtr(Value));
         // The cast throws if the pointer was made for another type, for example by
         // CBFileInfoImpl.AllocPointer.
-        return (CBHandleInfoImpl)(gch.Target);
+        return (CBHandleInfoImpl)GCHandle.FromIntPtr(new IntPtr(Value)).Target;
     }
 
     public LinkedListNode<CBHandleInfoImpl> GetNode()

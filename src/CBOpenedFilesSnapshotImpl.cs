@@ -118,16 +118,14 @@ public partial class CBOpenedFilesSnapshotImpl : CBOpenedFilesSnapshot, IDisposa
     unsafe void FreeBuffers()
     {
         // Unmanaged resources are always cleaned up.
-        byte* mProcNameBufPointer = mProcNameBuf;
-        if (mProcNameBufPointer != null)
+        if (mProcNameBuf != null)
         {
-            Module1.delete(mProcNameBufPointer);
+            Module1.delete(mProcNameBuf);
             mProcNameBuf = null;
         }
-        byte* mFileNameBufPointer = mFileNameBuf;
-        if (mFileNameBufPointer != null)
+        if (mFileNameBuf != null)
         {
-            Module1.delete(mFileNameBufPointer);
+            Module1.delete(mFileNameBuf);
             mFileNameBuf = null;
         }
     }

@@ -449,7 +449,7 @@ namespace CBFS_Connect
             // mStorageID holds 0xFFFFFFFF whenever no storage exists, so any other value means the
             // storage is present. Every Check* method and the DeleteStorage guard depend on this
             // sentinel.
-            return ((mStorageID == 0xFFFFFFFF) ? 0 : 1)!=0;
+            return mStorageID != 0xFFFFFFFF;
         }
 
 		/// <summary>
@@ -626,7 +626,7 @@ namespace CBFS_Connect
                     // to close.
                     Module1.CbFsUnsetStorageDestroyedNotification(mStorageID);
                     // check if disk is mounted
-                    if (Active && 0 == Module1.CbFsDeregisterCallback(mStorageID, ForceUnmount ? (int)1 : (int)0))
+                    if (Active && 0 == Module1.CbFsDeregisterCallback(mStorageID, ForceUnmount ? 1 : 0))
                     {
                         throw new ECBFSConnectError(Module1.GetLastError());
                     }
@@ -726,7 +726,7 @@ namespace CBFS_Connect
                 throw new ECBFSConnectError(5);
             }
 
-            if (0 == Module1.CbFsDeregisterCallback(mStorageID, ForceUnmount ? (int)1 : (int)0))
+            if (0 == Module1.CbFsDeregisterCallback(mStorageID, ForceUnmount ? 1 : 0))
             {
                 throw new ECBFSConnectError(Module1.GetLastError());
             }
@@ -807,8 +807,8 @@ namespace CBFS_Connect
         [return: MarshalAs(UnmanagedType.U1)] public static bool ShutdownSystem(int dwTimeout, [MarshalAs(UnmanagedType.U1)] bool bForceAppsClosed, 
             [MarshalAs(UnmanagedType.U1)] bool bRebootAfterShutdown)
         {
-            int retVal = Module1.DsShutdownSystem((UInt32)dwTimeout, bForceAppsClosed ? (int)1 : (int)0, 
-                bRebootAfterShutdown ? (int)1 : (int)0);
+            int retVal = Module1.DsShutdownSystem((UInt32)dwTimeout, bForceAppsClosed ? 1 : 0, 
+                bRebootAfterShutdown ? 1 : 0);
             return retVal != 0;
         }
 
@@ -876,7 +876,7 @@ namespace CBFS_Connect
 
             if (null != pChar)
             {
-                int retVal = Module1.CbFsNotifyChangeFileOutside(mStorageID, pChar, (UInt32)Action, (Wait ? (int)1 : (int)0));
+                int retVal = Module1.CbFsNotifyChangeFileOutside(mStorageID, pChar, (UInt32)Action, (Wait ? 1 : 0));
                 Marshal.FreeHGlobal((IntPtr)pChar);
                 if (retVal != 0)
                 {
@@ -910,7 +910,7 @@ namespace CBFS_Connect
                 if (0 != ProcessId)
                 {
                     if (0 == Module1.CbFsAddAccessGrantedProcessById(mStorageID, (UInt32)ProcessId,
-                        IncludeChildren ? (int)1 : (int)0, (UInt32)DesiredAccess))
+                        IncludeChildren ? 1 : 0, (UInt32)DesiredAccess))
                         throw new ECBFSConnectError( Module1.GetLastError() );
                     return;
                 }
@@ -926,7 +926,7 @@ namespace CBFS_Connect
             if (null != pChar)
             {
                 retVal = Module1.CbFsAddAccessGrantedProcessByName(mStorageID, pChar,
-                    IncludeChildren ? (int)1 : (int)0, (UInt32)DesiredAccess);
+                    IncludeChildren ? 1 : 0, (UInt32)DesiredAccess);
                 errCode = Module1.GetLastError();
                 Marshal.FreeHGlobal((IntPtr)pChar);
             }
@@ -957,7 +957,7 @@ namespace CBFS_Connect
                 if (0 != ProcessId)
                 {
                     if (0 == Module1.CbFsAddAccessDeniedProcessById(mStorageID, (UInt32)ProcessId,
-                        IncludeChildren ? (int)1 : (int)0, (UInt32)DesiredAccess))
+                        IncludeChildren ? 1 : 0, (UInt32)DesiredAccess))
                         throw new ECBFSConnectError( Module1.GetLastError() );
                     return;
                 }
@@ -973,7 +973,7 @@ namespace CBFS_Connect
             if (null != pChar)
             {
                 retVal = Module1.CbFsAddAccessDeniedProcessByName(mStorageID, pChar,
-                    IncludeChildren ? (int)1 : (int)0, (UInt32)DesiredAccess);
+                    IncludeChildren ? 1 : 0, (UInt32)DesiredAccess);
                 errCode = Module1.GetLastError();
                 Marshal.FreeHGlobal((IntPtr)pChar);
             }
@@ -1086,7 +1086,7 @@ namespace CBFS_Connect
         public void DisableRouteCache([MarshalAs(UnmanagedType.U1)] bool InvalidateRoutedFiles)
         {
             CheckActive();
-            if (0 == Module1.CbFsDisableRouteCache(mStorageID, InvalidateRoutedFiles ? (int)1 : (int)0))
+            if (0 == Module1.CbFsDisableRouteCache(mStorageID, InvalidateRoutedFiles ? 1 : 0))
                 throw new ECBFSConnectError( Module1.GetLastError() );
         }
 
@@ -1106,7 +1106,7 @@ namespace CBFS_Connect
                 pMask = (char*)MaskPtr.ToPointer();
                 if (null != pMask)
                 {
-                    retVal = Module1.CbFsIsMatchMask(pName, pMask, CaseSensitive ? (int)1 : (int)0);
+                    retVal = Module1.CbFsIsMatchMask(pName, pMask, CaseSensitive ? 1 : 0);
                     Marshal.FreeHGlobal((IntPtr)pName);
                 }
                 Marshal.FreeHGlobal((IntPtr)pMask);
@@ -1335,12 +1335,11 @@ namespace CBFS_Connect
         /// </summary>
         public bool ProcessRestrictionsEnabled {
             [param: MarshalAs(UnmanagedType.U1)] set {
-                bool x = true;
-                mProcessRestrictions = (value == x ? (int)1 : (int)0) != 0;
+                mProcessRestrictions = value;
 
                 if (Active)
                 {
-                    if (0 == Module1.CbFsEnableProcessRestriction(mStorageID, value ? (int)1 : (int)0))
+                    if (0 == Module1.CbFsEnableProcessRestriction(mStorageID, value ? 1 : 0))
                     {
                         throw new ECBFSConnectError(Module1.GetLastError());
                     }
@@ -1572,7 +1571,7 @@ namespace CBFS_Connect
                 {
                     // The native call takes a "disable" flag, so the value is inverted: enabling
                     // passes 0 and disabling passes 1.
-                    int arg = value ? (int)0 : (int)1;
+                    int arg = value ? 0 : 1;
                     if (0 == Module1.CbFsDisableMetaDataCache(mStorageID, arg))
                     {
                         throw new ECBFSConnectError(Module1.GetLastError());
@@ -1658,7 +1657,7 @@ namespace CBFS_Connect
                 if (Active)
                 {
                     // An inverted "disable" flag, as in MetaDataCacheEnabled.
-                    int arg = value ? (int)0 : (int)1;
+                    int arg = value ? 0 : 1;
                     if (0 == Module1.CbFsDisableNonexistentFilesCache(mStorageID, arg))
                     {
                         throw new ECBFSConnectError(Module1.GetLastError());
