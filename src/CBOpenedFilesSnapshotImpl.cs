@@ -51,9 +51,9 @@ public partial class CBOpenedFilesSnapshotImpl : CBOpenedFilesSnapshot, IDisposa
             uint errCode = Module1.GetLastError();
             if (retVal != 0)
                 break;
-            if (errCode == 18) // ERROR_NO_MORE_FILES
+            if (errCode == Module1.ERROR_NO_MORE_FILES)
                 return false;
-            if (errCode != 122) // ERROR_INSUFFICIENT_BUFFER
+            if (errCode != Module1.ERROR_INSUFFICIENT_BUFFER)
                 throw new ECBFSConnectError(errCode);
 
             FreeBuffers();

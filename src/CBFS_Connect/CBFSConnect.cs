@@ -853,9 +853,9 @@ namespace CBFS_Connect
                 return CBHandleInfoImpl.FromPointer(*(void**)ccb);
             }
             else
-                if (Module1.GetLastError() == 5023)
+                if (Module1.GetLastError() == Module1.ERROR_NO_CALLBACK_ACTIVE)
                 {
-                    throw new ECBFSConnectError(5023);
+                    throw new ECBFSConnectError(Module1.ERROR_NO_CALLBACK_ACTIVE);
                 }
 
             return null;

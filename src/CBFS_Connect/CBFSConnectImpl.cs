@@ -664,7 +664,7 @@ namespace CBFS_Connect
                             ref lastWriteTime, ref changeTime, ref endOfFile, ref allocationSize, ref fileId, ref attributes,
                             ref reparseTag);
                     if (!found)
-                        throw new ECBFSConnectError(0 == enumInfo.EnumerationFound ? 2u : 18u);
+                        throw new ECBFSConnectError(0 == enumInfo.EnumerationFound ? Module1.ERROR_FILE_NOT_FOUND : Module1.ERROR_NO_MORE_FILES);
                     enumInfo.EnumerationFound++;
                 }
 
@@ -687,7 +687,7 @@ namespace CBFS_Connect
                     enumInfo.PriorFileAttributes = attributes;
                     enumInfo.PriorReparseTag = reparseTag;
                     *FileNameLength = (UInt32)name.Length;
-                    throw new ECBFSConnectError(122);
+                    throw new ECBFSConnectError(Module1.ERROR_INSUFFICIENT_BUFFER);
                 }
                 *FileNameLength = (UInt32)CopyName(name, FileName, (int)FileNameBufferLength);
                 *ShortFileNameLength = (byte)CopyName(shortName, ShortFileName, MAX_SHORT_NAME_LENGTH);
@@ -727,7 +727,7 @@ namespace CBFS_Connect
         static unsafe void CopyBytes(byte[] Value, UInt32 Length, void* Buffer, UInt32 Capacity)
         {
             if (Length > Capacity)
-                throw new ECBFSConnectError(122);
+                throw new ECBFSConnectError(Module1.ERROR_INSUFFICIENT_BUFFER);
             if (0 != Length)
                 Marshal.Copy(Value, 0, new IntPtr(Buffer), (int)Length);
         }
@@ -837,7 +837,7 @@ namespace CBFS_Connect
                 UInt16 capacity = *FileNameLength;
                 *FileNameLength = (UInt16)fileName.Length;
                 if (fileName.Length > capacity)
-                    throw new ECBFSConnectError(122);
+                    throw new ECBFSConnectError(Module1.ERROR_INSUFFICIENT_BUFFER);
                 CopyName(fileName, FileName, capacity);
             });
         }
@@ -889,11 +889,11 @@ namespace CBFS_Connect
                     c.mOnEnumerateNamedStreams(c, c.FileInfoOf(Fcb, null), HandleInfoOf(Ccb), enumInfo.NamedStreamsEnumerationContext,
                         ref found, ref streamName, ref streamSize, ref streamAllocationSize);
                 if (!found)
-                    throw new ECBFSConnectError(enumInfo.AnyStreamFound ? 18u : 2u);
+                    throw new ECBFSConnectError(enumInfo.AnyStreamFound ? Module1.ERROR_NO_MORE_FILES : Module1.ERROR_FILE_NOT_FOUND);
                 enumInfo.AnyStreamFound = true;
                 *StreamNameLength = (UInt32)streamName.Length;
                 if (streamName.Length > StreamNameBufferLength)
-                    throw new ECBFSConnectError(122);
+                    throw new ECBFSConnectError(Module1.ERROR_INSUFFICIENT_BUFFER);
                 CopyName(streamName, StreamName, streamName.Length);
                 StreamSize->QuadPart = streamSize;
                 StreamAllocationSize->QuadPart = streamAllocationSize;
@@ -942,7 +942,7 @@ namespace CBFS_Connect
                     required += (UInt32)(16 + linkName.Length * 2 + 7) & ~7u;
                 *RequiredLength = required;
                 if (required > BufferLength)
-                    throw new ECBFSConnectError(122);
+                    throw new ECBFSConnectError(Module1.ERROR_INSUFFICIENT_BUFFER);
                 byte* entry = (byte*)Buffer;
                 for (int i = 0; i < names.Count; i++)
                 {
